@@ -1,0 +1,62 @@
+using Sage.CA.SBS.ERP.Sage300.AR.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.AR.Proxy;
+using Sage.CA.SBS.ERP.Sage300.AR.Proxy.Utilities;
+using Sage.CA.SBS.ERP.Sage300.CI.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.CI.Proxy;
+using Sage.CA.SBS.ERP.Sage300.CI.Proxy.Utilities;
+using Sage.CA.SBS.ERP.Sage300.CR.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.CR.Proxy;
+using Sage.CA.SBS.ERP.Sage300.CR.Proxy.Utilities;
+using Sage.CA.SBS.ERP.Sage300.Common.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.Common.Models;
+using Sage.CA.SBS.ERP.Sage300.IC.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.IC.Proxy;
+using Sage.CA.SBS.ERP.Sage300.IC.Proxy.Utilities;
+using Sage.CA.SBS.ERP.Sage300.IC.WebApi.Models;
+using Sage.CA.SBS.ERP.Sage300.OE.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.OE.Proxy;
+using Sage.CA.SBS.ERP.Sage300.OE.Proxy.Utilities;
+using Sage.CA.SBS.ERP.Sage300.PO.Interfaces;
+using Sage.CA.SBS.ERP.Sage300.PO.Proxy;
+using Sage.CA.SBS.ERP.Sage300.PO.Proxy.Utilities;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.IO.Compression;
+using System.Runtime.Serialization.Json;
+using System.Security;
+using System.Security.Cryptography;
+using System.Web.Script.Serialization;
+
+namespace RensaRia.Connector.US.Bridge
+{
+    internal static partial class Program
+    {
+        private static object GetItem(object company, BridgeRequest request)
+        {
+            string id = ReadPayloadString(request, "id");
+            // company is dynamic, so Factories and InventoryItemFactory are bound at run time, and
+            // a missing member fails only when this line runs.
+            dynamic item = FindById(((dynamic)company).Factories.InventoryItemFactory.List(), id);
+            if (item == null)
+            {
+                // An unknown code becomes a ResourceNotFound error that carries the requested id,
+                // never a null result.
+                throw new BridgeException("ResourceNotFound", "Item not found: " + id);
+            }
+            // barcode and cost are always null here, so callers get those keys in the result but
+            // never a value from this lookup.
+            return new
+            {
+                id = ReadString(item, "ID"),
+                description = ReadString(item, "Description"),
+                category = ReadString(item, "Category"),
+                barcode = (string)null,
+                uom = ReadString(item, "StockingUnitOfMeasure"),
+                price = ReadFirstPrice(item),
+                cost = (decimal?)null,
+                quantityOnHand = ReadQuantityOnHand(item),
+                taxType = ReadShort(item, "SalesTaxType")
+            };
+        }
+    }
+}

@@ -1,0 +1,93 @@
+using System;
+using System.Collections.Generic;
+using System.Dynamic;
+using System.Web.Script.Serialization;
+
+namespace RensaRia.Connector.US.Bridge
+{
+    internal static partial class Program
+    {
+        /// <summary>
+        /// Returns every invoice that read cleanly, up to limit, with one error entry for each
+        /// invoice that failed.
+        /// </summary>
+        private static object ListInvoices(object company, int? limit)
+        {
+            dynamic salesInvoiceFactory = ((dynamic)company).Factories.SalesInvoiceFactory;
+            dynamic salesInvoices = salesInvoiceFactory.List();
+            salesInvoices.Load();
+
+            List<object> invoices = new List<object>();
+            // The first entry is always a success marker, and per-invoice failures follow it.
+            List<object> errors = new List<object>
+            {
+                new { Type = "SalesInvoice", Success = true, Message = (string)null }
+            };
+
+            Dictionary<string, string> customerIdMap = BuildCustomerIdMap(company);
+
+            foreach (dynamic invoice in Enumerate(salesInvoices))
+            {
+                // Only invoices that read cleanly count toward the limit, and a limit of 0 returns
+                // none.
+                if (limit.HasValue && invoices.Count >= limit.Value)
+                {
+                    break;
+                }
+
+                try
+                {
+                    decimal? tax = ReadDecimal(invoice, "SalesTaxAmount");
+                    // The first of Amount, Total and AmountDue that is not null is used.
+                    decimal? amount = ReadDecimal(invoice, "Amount")
+                        ?? ReadDecimal(invoice, "Total")
+                        ?? ReadDecimal(invoice, "AmountDue");
+                    dynamic cust = ReadProperty(invoice, "CustomerReference");
+                    object customerId = ResolveCustomerId(company, cust, customerIdMap, errors);
+                    object id = ReadReference(invoice);
+                    string type = "SalesInvoice";
+                    object date = ReadDate(invoice, "Date");
+                    object dueDate = ReadDate(invoice, "DateDue");
+                    // Only an explicit false gives unposted, so a missing value counts as posted.
+                    string status = ReadBool(invoice, "IsPosted") == false ? "unposted" : "posted";
+                    object externalRef = ReadString(invoice, "CustomerNote");
+                    if (externalRef == null)
+                    {
+                        externalRef = ReadString(invoice, "InternalNote");
+                    }
+                    object currencyCode = ReadString(invoice, "CustomerPurchaseOrderNumber");
+                    // For example, 110 with tax 10 gives 100. Missing tax leaves the amount
+                    // unchanged.
+                    decimal? subtotal = amount.HasValue && tax.HasValue ? amount.Value - tax.Value : amount;
+
+                    invoices.Add(new
+                    {
+                        Id = id,
+                        Type = type,
+                        Date = date,
+                        DueDate = dueDate,
+                        Status = status,
+                        CustomerId = customerId,
+                        CustomerReference = (string)null,
+                        ExternalReference = externalRef,
+                        CurrencyCode = currencyCode,
+                        Subtotal = subtotal,
+                        TaxAmount = tax
+                    });
+                }
+                catch (Exception ex)
+                {
+                    // The invoice is skipped, and the loop goes on to the next one.
+                    errors.Add(new { Type = "SalesInvoice", Success = false, Message = ex.Message });
+                }
+            }
+
+            return new
+            {
+                Type = "SalesInvoice",
+                Errors = errors,
+                Invoices = invoices
+            };
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace RensaRia.Connector.Diagnostics;
+
+/// <summary>
+/// Cloud settings, holding only the connection API URL.
+/// </summary>
+internal sealed record DesktopCloudConfiguration(string ConnectionApiUrl);
+internal sealed record BrowserPairingResult(string PairingCode, string PairingId);
