@@ -32,9 +32,6 @@ public sealed class CloudflareSocketClient
     public async Task<ClientWebSocket> ConnectAsync(ConnectorOptions options, CancellationToken cancellationToken)
     {
         var socket = new ClientWebSocket();
-        // Needed so socket.HttpStatusCode is populated on a failed handshake; the 401/403 filter
-        // below depends on it.
-        socket.Options.CollectHttpResponseDetails = true;
         socket.Options.AddSubProtocol("rensaria.v1+json");
         socket.Options.SetRequestHeader("x-connector-token", options.ConnectorToken);
         socket.Options.SetRequestHeader("x-connector-type", options.ConnectorType);
@@ -46,7 +43,7 @@ public sealed class CloudflareSocketClient
             await socket.ConnectAsync(BuildSocketUri(options), cancellationToken);
             return socket;
         }
-        catch (Exception exception) when (socket.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+        catch (Exception exception) when (HandshakeStatus(exception) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             // The socket is disposed on any failure because the caller owns it only when
             // ConnectAsync returns it.
@@ -58,6 +55,23 @@ public sealed class CloudflareSocketClient
             socket.Dispose();
             throw;
         }
+    }
+
+    /// <summary>
+    /// net48 has no status on ClientWebSocket: a refused handshake's status travels on the inner
+    /// WebException's response, where the runtime gives one.
+    /// </summary>
+    private static HttpStatusCode? HandshakeStatus(Exception? exception)
+    {
+        for (; exception is not null; exception = exception.InnerException)
+        {
+            if (exception is WebException { Response: HttpWebResponse response })
+            {
+                return response.StatusCode;
+            }
+        }
+
+        return null;
     }
 
     public async Task ReceiveLoopAsync(

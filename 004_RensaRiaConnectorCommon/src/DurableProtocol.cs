@@ -1,7 +1,6 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using RensaRia.Adapter.Abstractions;
-using RensaRia.Adapter.Abstractions.Changes;
 
 namespace RensaRia.Connector.Common;
 
@@ -106,8 +105,8 @@ public static class DurableProtocol
             throw new JsonException("Unsupported connector protocol.");
         }
 
-        // Only Ready and Request carry extra checks. Acks and errors are returned after shape
-        // checks alone. Any other type is not expected from the server and throws.
+        // Only Ready and Request carry extra checks. Acks, errors and heartbeats are returned after
+        // shape checks alone. Any other type is not expected from the server and throws.
         return JsonSerializer.Deserialize<DurableMessageType>(type, Json) switch
         {
             DurableMessageType.Ready =>
@@ -120,6 +119,8 @@ public static class DurableProtocol
                 JsonSerializer.Deserialize<ResourceChangesAckDto>(root, Json)!,
             DurableMessageType.Error =>
                 JsonSerializer.Deserialize<ProtocolErrorMessageDto>(root, Json)!,
+            DurableMessageType.Heartbeat =>
+                JsonSerializer.Deserialize<HeartbeatMessageDto>(root, Json)!,
             _ => throw new JsonException("Unexpected server message.")
         };
     }
