@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 namespace RensaRia.Connector.Diagnostics;
-internal sealed record ConnectAppResultDto(SavedAppConnection Connection, NativePairingResultDto Pairing);
+internal sealed record ConnectAppResultDto(SavedAppConnection Connection, NativePairingResultDto? Pairing);
 /// <summary>Customer-app connection settings.</summary>
 internal sealed class AppConnectionsPage : ConnectorPage
 {

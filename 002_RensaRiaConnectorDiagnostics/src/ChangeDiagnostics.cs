@@ -57,12 +57,12 @@ internal sealed class ChangeJournal
             // starts a new baseline.
             var baseline=old is null||old.Snapshot.Identity!=input.Snapshot.Identity||old.Snapshot.SchemaVersion!=input.Snapshot.SchemaVersion||input.Snapshot.Sequence<old.Snapshot.Sequence;
             // A rebaseline emits one Invalidated event for "*" and drops undelivered batches.
-            if (baseline) events.Add(Event(ResourceChangeType.Invalidated,"*",null));
+            if (baseline) events.Add(Event(ResourceChangeType.Reset,"*",null));
             if (old is not null&&!baseline)
             {
                 foreach (var (id,value) in input.Snapshot.Records)
                 {
-                    if (!old.Snapshot.Records.TryGetValue(id,out var previous)) events.Add(Event(ResourceChangeType.Added,id,value));
+                    if (!old.Snapshot.Records.TryGetValue(id,out var previous)) events.Add(Event(ResourceChangeType.Created,id,value));
                     else if (previous!=value) events.Add(Event(ResourceChangeType.Updated,id,value));
                 }
                 // A record is Deleted only when absent from two snapshots in a row; the first
@@ -70,7 +70,7 @@ internal sealed class ChangeJournal
                 foreach (var id in old.Snapshot.Records.Keys.Where(id=>!input.Snapshot.Records.ContainsKey(id)))
                     if (old.Missing.Contains(id)) events.Add(Event(ResourceChangeType.Deleted,id,null)); else missing.Add(id);
             }
-            var retained=new Dictionary<string,string>(input.Snapshot.Records,StringComparer.Ordinal);
+            var retained=input.Snapshot.Records.ToDictionary(pair=>pair.Key,pair=>pair.Value,StringComparer.Ordinal);
             // Once-missing records keep their old value, so one that reappears unchanged raises no
             // event.
             foreach (var id in missing) retained[id]=old!.Snapshot.Records[id];

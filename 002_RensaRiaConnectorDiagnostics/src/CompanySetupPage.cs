@@ -26,7 +26,7 @@ internal sealed class CompanySetupPage : ConnectorPage
     readonly TextBox _username = NativeControls.Text();
     readonly TextBox _password = NativeControls.Text(password: true);
     readonly Label _message = NativeLayout.Message();
-    readonly Button _connect = NativeLayout.NativeButton("&Save");
+    readonly Button _connect = NativeLayout.Button("&Save");
     readonly Button _browse = NativeLayout.Secondary("Browse...", 120);
     readonly LinkLabel _advanced = new() { AutoSize = true, Text = "Advanced settings" };
     readonly TableLayoutPanel _advancedOptions = NativeLayout.Stack();
@@ -189,8 +189,7 @@ internal sealed class CompanySetupPage : ConnectorPage
         {
             Description = SelectedEdition == ConnectorEdition.UK
                 ? "Choose the Sage company ACCDATA folder" : "Choose the Sage 50 US company folder",
-            UseDescriptionForTitle = true,
-            InitialDirectory = _company.SelectedItem as string ?? _company.Text
+            SelectedPath = _company.SelectedItem as string ?? _company.Text
         };
         if (dialogue.ShowDialog(this) != DialogResult.OK) return;
         if (!_company.Items.Contains(dialogue.SelectedPath)) _company.Items.Add(dialogue.SelectedPath);

@@ -182,20 +182,20 @@ internal sealed class ConnectAppPage : ConnectorPage
     internal static string DescribeAccess(IReadOnlyList<DurableOperation> operations) =>
         string.Join(", ", operations.Select(operation => operation switch
         {
-            DurableOperation.CompanyRead => "read company details",
-            DurableOperation.AccountsReceivableRead => "read customers",
-            DurableOperation.InventoryRead => "read items",
-            DurableOperation.DiagnosticsRead => "read Sage version and capabilities",
-            DurableOperation.SalesInvoicesRead
-                or DurableOperation.PurchaseInvoicesRead
-                or DurableOperation.JournalRead
-                or DurableOperation.PeriodsRead => "read records",
-            DurableOperation.SalesInvoicesCreate
-                or DurableOperation.PurchaseInvoicesCreate => "create records",
-            DurableOperation.SalesInvoicesUpdate
-                or DurableOperation.PurchaseInvoicesUpdate => "update records",
-            DurableOperation.SalesInvoicesDelete
-                or DurableOperation.PurchaseInvoicesDelete => "delete records",
+            DurableOperation.CompanyGet => "read company details",
+            DurableOperation.CustomersList => "read customers",
+            DurableOperation.ItemsList => "read items",
+            DurableOperation.InfoGet => "read Sage version and capabilities",
+            DurableOperation.UkList
+                or DurableOperation.UkGet
+                or DurableOperation.UsList
+                or DurableOperation.UsGet => "read records",
+            DurableOperation.UkCreate
+                or DurableOperation.UsCreate => "create records",
+            DurableOperation.UkUpdate
+                or DurableOperation.UsUpdate => "update records",
+            DurableOperation.UkDelete
+                or DurableOperation.UsDelete => "delete records",
             _ => throw new InvalidDataException("This app requires a newer Boost Sage version."),
         }).Distinct(StringComparer.Ordinal));
     public SavedAppConnection? Connection { get; private set; }

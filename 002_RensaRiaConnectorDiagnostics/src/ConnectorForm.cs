@@ -248,14 +248,14 @@ internal sealed class ConnectorForm : Form
             && _settings.Connections.Any(connection => connection.LoginId == account.Id);
         // A login with no recorded state yet counts as Disconnected.
         _cloud = SelectedLogin is null
-            ? CloudConnectionState.NotConnected
+            ? CloudConnectionState.SignInRequired
             : _loginStates.GetValueOrDefault(SelectedLogin.Id, CloudConnectionState.Disconnected);
         // The first matching condition wins, so storage and Sage problems outrank the cloud state.
         _headline.Text = _storageFailed ? "Settings need attention"
             : _activePage is CompanySetupPage { IsBusy: true } ? "Checking Sage"
             : _sage == SageAccessState.NeedsAttention ? "Check Sage access"
             : _signInCancellation is not null ? "Finish signing in"
-            : SelectedLogin is null || _cloud == CloudConnectionState.NotConnected
+            : SelectedLogin is null || _cloud == CloudConnectionState.SignInRequired
                 ? cloudLabel
             : _settings.Company is null ? "Connect your Sage company"
             : _sage == SageAccessState.Checking ? "Checking Sage"
@@ -267,7 +267,7 @@ internal sealed class ConnectorForm : Form
         _primary.Text = _signInCancellation is not null ? "&Cancel sign-in"
             : _storageFailed ? "&Reset setup"
             : _sage == SageAccessState.NeedsAttention ? "&Check Sage"
-            : SelectedLogin is null || _cloud == CloudConnectionState.NotConnected
+            : SelectedLogin is null || _cloud == CloudConnectionState.SignInRequired
                 ? requiresSignIn ? "&Sign in" : "&Connect"
             : _settings.Company is null ? "Set up &Sage"
             : canConnectApps ? (
@@ -280,7 +280,7 @@ internal sealed class ConnectorForm : Form
             && _sage != SageAccessState.NeedsAttention
             && _signInCancellation is null
             && SelectedLogin is not null
-            && _cloud != CloudConnectionState.NotConnected
+            && _cloud != CloudConnectionState.SignInRequired
             && _settings.Company is not null
             && canConnectApps;
         _actions.Visible = !currentPrimary;
@@ -434,7 +434,7 @@ internal sealed class ConnectorForm : Form
             ResetUnreadableSettings();
         else if (_sage == SageAccessState.NeedsAttention)
             await CheckSage();
-        else if (SelectedLogin is null || _cloud == CloudConnectionState.NotConnected)
+        else if (SelectedLogin is null || _cloud == CloudConnectionState.SignInRequired)
             await SignIn();
         else if (_settings.Company is null)
             Navigate(ConnectorView.Company);
@@ -454,7 +454,7 @@ internal sealed class ConnectorForm : Form
             request.CancellationToken.ThrowIfCancellationRequested();
             // A check passes only with exactly three results, all Ok. Anything else returns the
             // results to the page without saving. ApplyCheckResults uses the same rule.
-            if (results.Count != 3 || results.Any(result => result.Status != DiagnosticStatus.Ok))
+            if (results.Count != 3 || results.Any(result => result.Status != DiagnosticStatus.Passed))
                 return results;
             var previous = _settings.Company;
             var previousCompanies = _settings.Companies.ToList();
@@ -554,7 +554,7 @@ internal sealed class ConnectorForm : Form
 
     private void ApplyCheckResults(IReadOnlyList<DiagnosticResult> results)
     {
-        var success = results.Count == 3 && results.All(result => result.Status == DiagnosticStatus.Ok);
+        var success = results.Count == 3 && results.All(result => result.Status == DiagnosticStatus.Passed);
         _sage = success ? SageAccessState.Ready : SageAccessState.NeedsAttention;
         _message.Text = success ? ""
             : "Sage access failed. Open Company to check the folder and credentials, or use Troubleshooting.";
@@ -566,11 +566,11 @@ internal sealed class ConnectorForm : Form
                 result.Check switch
                 {
                     DiagnosticCheck.Customers => DesktopActivityKind.CustomersRead,
-                    DiagnosticCheck.Stock => DesktopActivityKind.ItemsRead,
+                    DiagnosticCheck.Items => DesktopActivityKind.ItemsRead,
                     _ => DesktopActivityKind.ConnectionCheck
                 },
-                result.Status == DiagnosticStatus.Ok
-                    ? DesktopActivityResult.Succeeded
+                result.Status == DiagnosticStatus.Passed
+                    ? DesktopActivityResult.Completed
                     : DesktopActivityResult.Failed,
                 DateTimeOffset.UtcNow));
     }

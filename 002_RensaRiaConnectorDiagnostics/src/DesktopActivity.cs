@@ -17,15 +17,15 @@ internal sealed record DesktopActivity(
         var kind = WireEnumConverter<DurableOperation>.TryParse(activity.Operation, out var operation)
             ? operation switch
             {
-                DurableOperation.CompanyRead => DesktopActivityKind.CompanyRead,
-                DurableOperation.CustomersRead => DesktopActivityKind.CustomersRead,
-                DurableOperation.ItemsRead => DesktopActivityKind.ItemsRead,
-                DurableOperation.InfoRead => DesktopActivityKind.InfoRead,
-                DurableOperation.ResourcesRead or DurableOperation.JournalsRead
-                    or DurableOperation.IctypeRead or DurableOperation.XbrlRead => DesktopActivityKind.RecordsRead,
-                DurableOperation.ResourcesCreate or DurableOperation.IctypeCreate => DesktopActivityKind.RecordsCreated,
-                DurableOperation.ResourcesUpdate or DurableOperation.IctypeUpdate => DesktopActivityKind.RecordsUpdated,
-                DurableOperation.ResourcesDelete or DurableOperation.IctypeDelete => DesktopActivityKind.RecordsDeleted,
+                DurableOperation.CompanyGet => DesktopActivityKind.CompanyRead,
+                DurableOperation.CustomersList => DesktopActivityKind.CustomersRead,
+                DurableOperation.ItemsList => DesktopActivityKind.ItemsRead,
+                DurableOperation.InfoGet => DesktopActivityKind.InfoRead,
+                DurableOperation.UkList or DurableOperation.UkGet
+                    or DurableOperation.UsList or DurableOperation.UsGet => DesktopActivityKind.RecordsRead,
+                DurableOperation.UkCreate or DurableOperation.UsCreate => DesktopActivityKind.RecordsCreated,
+                DurableOperation.UkUpdate or DurableOperation.UsUpdate => DesktopActivityKind.RecordsUpdated,
+                DurableOperation.UkDelete or DurableOperation.UsDelete => DesktopActivityKind.RecordsDeleted,
                 _ => DesktopActivityKind.SageOperation
             }
             : DesktopActivityKind.SageOperation;
@@ -35,7 +35,7 @@ internal sealed record DesktopActivity(
         {
             ActivityOutcome.Completed => DesktopActivityResult.Completed,
             ActivityOutcome.Running => DesktopActivityResult.Running,
-            ActivityOutcome.NotDelivered => DesktopActivityResult.NotDelivered,
+            ActivityOutcome.DeliveryPending => DesktopActivityResult.NotDelivered,
             _ => DesktopActivityResult.Failed
         };
         // Resource is carried over so the Records* kinds can name what was read or changed. Id and

@@ -28,8 +28,8 @@ internal sealed record SavedCompany(
     [JsonIgnore]
     public SageRegion Region => Edition switch
     {
-        ConnectorEdition.Sage50Uk => SageRegion.Uk,
-        ConnectorEdition.Sage50Us => SageRegion.Us,
+        ConnectorEdition.UK => SageRegion.UK,
+        ConnectorEdition.US => SageRegion.US,
         _ => throw new InvalidDataException("Unknown Sage edition.")
     };
 
@@ -39,8 +39,8 @@ internal sealed record SavedCompany(
     [JsonIgnore]
     public string EditionName => Edition switch
     {
-        ConnectorEdition.Sage50Uk => "Sage 50 UK",
-        ConnectorEdition.Sage50Us => "Sage 50 US",
+        ConnectorEdition.UK => "Sage 50 UK",
+        ConnectorEdition.US => "Sage 50 US",
         _ => throw new InvalidDataException("Unknown Sage edition.")
     };
 
@@ -53,7 +53,7 @@ internal sealed record SavedCompany(
             // (parent folder); for US, "C:\Co\Acme" gives "Acme". A null result falls back to
             // "Sage company".
             var trimmed = DataPath.TrimEnd('\\', '/');
-            return (Edition == ConnectorEdition.Sage50Uk
+            return (Edition == ConnectorEdition.UK
                 ? Directory.GetParent(trimmed)?.Name
                 : Path.GetFileName(trimmed)) ?? "Sage company";
         }
@@ -69,8 +69,10 @@ internal sealed record SavedCompany(
         SageSdoMajorVersion = SdoMajorVersion,
         SageApplicationId = ApplicationId,
         Sage50UsApiDirectory = Sage50UsApiDirectory,
-        Sage50UsCompanyPath = Edition == ConnectorEdition.Sage50Us ? DataPath : null,
-        SageApplicationName = "Northwind Sage"
+        Sage50UsCompanyPath = Edition == ConnectorEdition.US ? DataPath : null,
+        SageApplicationName = "Northwind Sage",
+        // Left unset, every US company would run the "fail" runtime, which only says to set "live".
+        UsRuntimeMode = "live"
     };
 
     public override string ToString() => $"{DisplayName} · {EditionName}";

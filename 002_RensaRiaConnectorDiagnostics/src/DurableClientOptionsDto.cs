@@ -1,4 +1,3 @@
-using RensaRia.Security;
 
 namespace RensaRia.Connector.Diagnostics;
 

@@ -84,7 +84,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
 
     private HelloMessageDto Hello() => _legacyProtocol
         ? new HelloMessageDto("0.4.0", DurableProtocol.ReadOperations)
-        : new HelloMessageDto("0.4.0", DurableProtocol.Operations, _scan is null ? null : [ConnectorFeature.Changes, ConnectorFeature.LowLatencyWrite]);
+        : new HelloMessageDto("0.4.0", DurableProtocol.Operations, _scan is null ? null : [ConnectorFeature.Changes, ConnectorFeature.UsChanges]);
 
     private string Path(string suffix) => $"/connector/v2/{_options.InstallationId}/{suffix}";
 
@@ -122,7 +122,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
                     }
                 }
 
-                _state.ReportConnection(CloudConnectionState.UpdateRequired);
+                _state.ReportConnection(CloudConnectionState.Reconnecting);
                 // Next(0, 6) yields 0–5, so the socket is retried after 30 to 35 s.
                 var retrySocketAt = DateTimeOffset.UtcNow.AddSeconds(30 + Random.Shared.Next(0, 6));
                 do
@@ -152,7 +152,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
             }
             catch (Exception ex) when (ex is HttpRequestException or WebSocketException or OperationCanceledException or JsonException or IOException)
             {
-                _state.ReportConnection(CloudConnectionState.UpdateRequired);
+                _state.ReportConnection(CloudConnectionState.Reconnecting);
                 try
                 {
                     await Task.Delay(TimeSpan.FromSeconds(5 + Random.Shared.Next(0, 6)), _stop.Token);
@@ -168,8 +168,6 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
     private async Task RunSocket(NativeTokensDto token)
     {
         using var socket = new ClientWebSocket();
-        // Required so socket.HttpStatusCode is filled in when the handshake is refused.
-        socket.Options.CollectHttpResponseDetails = true;
         socket.Options.AddSubProtocol("rensaria.v2+json");
         socket.Options.SetRequestHeader("Authorization", "Bearer " + token.AccessToken);
         var builder = new UriBuilder(new Uri(new Uri(_options.Login.BaseUrl), Path("socket")))
@@ -192,7 +190,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         {
             throw new WebSocketException("Socket connection timed out.");
         }
-        catch (WebSocketException) when (socket.HttpStatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+        catch (WebSocketException exception) when (CloudflareSocketClient.HandshakeStatus(exception) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
         {
             throw new UnauthorizedAccessException("Sign in again.");
         }
@@ -297,7 +295,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
     private static async Task Send(ClientWebSocket socket, DurableMessageDto message, CancellationToken cancellationToken)
     {
         await socket.SendAsync(
-            Encoding.UTF8.GetBytes(DurableProtocol.Serialize(message)),
+            new ArraySegment<byte>(Encoding.UTF8.GetBytes(DurableProtocol.Serialize(message))),
             WebSocketMessageType.Text,
             true,
             cancellationToken);
@@ -343,7 +341,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         }
 
         response.EnsureSuccessStatusCode();
-        await using var body = await response.Content.ReadAsStreamAsync(_stop.Token);
+        using var body = await response.Content.ReadAsStreamAsync(_stop.Token);
         using var buffer = new MemoryStream();
         var chunk = new byte[16 * 1024];
         for (int read; (read = await body.ReadAsync(chunk, _stop.Token)) != 0;)
@@ -377,7 +375,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
                 _changes.RetainBindings(ready.Connections);
             }
             _state.ReportConnections(ready.Connections);
-            _state.ReportConnection(CloudConnectionState.Ready);
+            _state.ReportConnection(CloudConnectionState.Connected);
             return;
         }
 
@@ -438,14 +436,14 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
                 return;
             }
 
-            if (error.Code == DurableProtocolError.AuthenticationRequired)
+            if (error.Code == DurableProtocolError.Unauthorized)
             {
                 throw new UnauthorizedAccessException("Sign in again.");
             }
 
             // The throw makes the transport reconnect, this time with the legacy hello. A second
             // UpdateRequired is treated as a plain rejection.
-            if (error.Code == DurableProtocolError.UpdateRequired && !_legacyProtocol)
+            if (error.Code == DurableProtocolError.UnsupportedOperation && !_legacyProtocol)
             {
                 _legacyProtocol = true;
                 throw new JsonException("Retry with the previous server protocol.");
@@ -500,7 +498,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
                 {
                     bindings = _bindings.Where(binding =>
                         binding.ChangePolling is not null
-                        && binding.Operations.Contains(binding.Edition == ConnectorEdition.Us ? DurableOperation.ProbeWrite : DurableOperation.ProbeLink)).ToArray();
+                        && binding.Operations.Contains(binding.Edition == ConnectorEdition.US ? DurableOperation.UsList : DurableOperation.UkList)).ToArray();
                 }
 
                 foreach (var binding in bindings)
@@ -632,7 +630,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         else
         {
             _inbox.MarkRunning(command);
-            _state.ReportActivity(command, ActivityOutcome.Started);
+            _state.ReportActivity(command, ActivityOutcome.Running);
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
             // Caps each run at 60 s or the time left, whichever is smaller. A deadline 25 s away
             // gives 25 s.
@@ -674,7 +672,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         _inbox.Complete(command, result);
         // The final Completed or Failed outcome is reported when the cloud acknowledges the
         // result.
-        _state.ReportActivity(command, ActivityOutcome.Retrying);
+        _state.ReportActivity(command, ActivityOutcome.DeliveryPending);
     }
 
     private static ResultMessageDto Failure(DurableCommandDto command, string code, string message, double sdkMs)

@@ -33,6 +33,38 @@ internal static class NativeLayout
     }
 
     /// <summary>
+    /// A button that keeps a fixed minimum width beside an input, such as Browse.
+    /// </summary>
+    public static Button Secondary(string text, int width)
+    {
+        Button button = Button(text);
+        button.MinimumSize = new(width, 28);
+        return button;
+    }
+
+    /// <summary>
+    /// A wrapping status line for a page; it is empty until something is to be said.
+    /// </summary>
+    public static Label Message()
+    {
+        Label label = Text("");
+        label.MaximumSize = new(480, 0);
+        label.Margin = new(0, 8, 0, 8);
+        return label;
+    }
+
+    /// <summary>
+    /// A thin marquee shown only while work runs, as on the main window.
+    /// </summary>
+    public static ProgressBar Progress() => new()
+    {
+        Style = ProgressBarStyle.Marquee,
+        Height = 4,
+        Visible = false,
+        Margin = new(0, 8, 0, 0),
+    };
+
+    /// <summary>
     /// The first column takes the spare width, pushing the buttons to the right edge.
     /// </summary>
     public static TableLayoutPanel Actions(params Button[] buttons)

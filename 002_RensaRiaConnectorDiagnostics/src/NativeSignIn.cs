@@ -24,8 +24,10 @@ internal static class NativeSignIn
         using var http = DesktopEndpoints.CreateHttpClient();
         // Port 0 lets Windows pick a free port. The same redirect string must be sent in both the
         // auth request and the token exchange.
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
+        // net48's TcpListener is not IDisposable; disposing its socket closes it the same way.
+        using var listenerSocket = listener.Server;
         var redirect = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
         var state = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
         var nonce = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(32));
@@ -96,7 +98,7 @@ internal static class NativeSignIn
         var subject = identity.FindFirst("sub")?.Value ?? throw new InvalidDataException("Sign-in has no user.");
         var displayName = identity.FindFirst("email")?.Value ?? identity.FindFirst("preferred_username")?.Value ?? "Ledgerbridge account";
         return new(
-            new SavedLogin(DesktopEndpoints.IdentityId(subject), DesktopEndpoints.Issuer, subject, displayName, DesktopEndpoints.ApiOrigin),
+            new SavedLogin(DesktopEndpoints.IdentityId(subject), DesktopEndpoints.Issuer, subject, displayName, DesktopEndpoints.Api),
             new NativeTokensDto(tokens.AccessToken, tokens.RefreshToken, DateTimeOffset.UtcNow.AddSeconds(tokens.ExpiresIn)));
     }
 
@@ -140,12 +142,12 @@ internal static class NativeSignIn
     {
         while (true)
         {
-            using var client = await listener.AcceptTcpClientAsync(cancellationToken);
+            using var client = await listener.AcceptTcpClientAsync().WaitAsync(cancellationToken);
             using var abort = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             abort.CancelAfter(TimeSpan.FromSeconds(5));
             try
             {
-                await using var stream = client.GetStream();
+                using var stream = client.GetStream();
                 var bytes = new List<byte>();
                 var one = new byte[1];
                 // The request is read byte by byte up to the first newline or 4096 bytes, so only

@@ -82,7 +82,7 @@ internal static class Program
         using var session = new LocalSageSession(request.Connection);
         // The shared resource is mapped by name to the edition's enum. Enum.Parse throws if that
         // name is missing there.
-        var snapshot = request.Connection.Edition == ConnectorEdition.Uk
+        var snapshot = request.Connection.Edition == ConnectorEdition.UK
             ? ((UkSage50Adapter)session.Adapter).ReadSnapshot(new UkSnapshotRequestDto(Enum.Parse<UkResource>(request.Resource.ToString()), CancellationToken.None))
             : ((US.UsSage50Adapter)session.Adapter).ReadSnapshot(new US.UsSnapshotRequestDto(Enum.Parse<UsResource>(request.Resource.ToString()), CancellationToken.None));
         Console.WriteLine(JsonSerializer.Serialize(snapshot, JsonOptions));
@@ -101,7 +101,7 @@ internal static class Program
         {
             request = JsonSerializer.Deserialize<SavedCompany>(Console.In.ReadToEnd(), JsonOptions)
                 ?? throw new ArgumentException("Connection details are required.");
-            if (request.Edition == ConnectorEdition.Uk)
+            if (request.Edition == ConnectorEdition.UK)
             {
                 if (string.IsNullOrWhiteSpace(request.Username) || request.SdoMajorVersion <= 0)
                 {
@@ -118,9 +118,9 @@ internal static class Program
         {
             results =
             [
-                new(DiagnosticCheck.SageLinked, DiagnosticStatus.Failed, exception.Message),
-                new(DiagnosticCheck.ReadAccess, DiagnosticStatus.Skipped, "Connection failed."),
-                new(DiagnosticCheck.WriteAccess, DiagnosticStatus.Skipped, "Connection failed."),
+                new(DiagnosticCheck.Connection, DiagnosticStatus.Failed, exception.Message),
+                new(DiagnosticCheck.Customers, DiagnosticStatus.Skipped, "Connection failed."),
+                new(DiagnosticCheck.Items, DiagnosticStatus.Skipped, "Connection failed."),
             ];
         }
 
@@ -128,7 +128,7 @@ internal static class Program
         // detail, including exception messages, before printing.
         if (!string.IsNullOrEmpty(request?.Password))
         {
-            results = results.Select(result => result with { Detail = result.Detail.Replace(request.Password, "[redacted]", StringComparison.Ordinal) }).ToArray();
+            results = results.Select(result => result with { Detail = result.Detail.Replace(request.Password, "[redacted]") }).ToArray();
         }
         Console.WriteLine(JsonSerializer.Serialize(results, JsonOptions));
         return results.All(result => result.Status == DiagnosticStatus.Passed) ? 0 : 1;

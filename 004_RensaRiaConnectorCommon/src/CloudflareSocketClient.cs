@@ -61,7 +61,7 @@ public sealed class CloudflareSocketClient
     /// net48 has no status on ClientWebSocket: a refused handshake's status travels on the inner
     /// WebException's response, where the runtime gives one.
     /// </summary>
-    private static HttpStatusCode? HandshakeStatus(Exception? exception)
+    public static HttpStatusCode? HandshakeStatus(Exception? exception)
     {
         for (; exception is not null; exception = exception.InnerException)
         {
