@@ -43,35 +43,53 @@ public sealed class CloudflareSocketClient
             await socket.ConnectAsync(BuildSocketUri(options), cancellationToken);
             return socket;
         }
-        catch (Exception exception) when (HandshakeStatus(exception) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+        catch (Exception exception)
         {
             // The socket is disposed on any failure because the caller owns it only when
             // ConnectAsync returns it.
             socket.Dispose();
-            throw new UnauthorizedAccessException("Sign in again to reconnect this PC.", exception);
-        }
-        catch
-        {
-            socket.Dispose();
+            if (await HandshakeStatusAsync(options, exception, cancellationToken) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                throw new UnauthorizedAccessException("Sign in again to reconnect this PC.", exception);
+            }
+
             throw;
         }
     }
 
     /// <summary>
-    /// net48 has no status on ClientWebSocket: a refused handshake's status travels on the inner
-    /// WebException's response, where the runtime gives one.
+    /// net48 has no status on ClientWebSocket. A refused handshake's status travels on the inner
+    /// WebException's response where the runtime gives one; Mono gives none, so the same request
+    /// is then asked once more over plain HTTP to learn it.
     /// </summary>
-    private static HttpStatusCode? HandshakeStatus(Exception? exception)
+    private async Task<HttpStatusCode?> HandshakeStatusAsync(ConnectorOptions options, Exception exception, CancellationToken cancellationToken)
     {
-        for (; exception is not null; exception = exception.InnerException)
+        for (var inner = exception; inner is not null; inner = inner.InnerException)
         {
-            if (exception is WebException { Response: HttpWebResponse response })
+            if (inner is WebException { Response: HttpWebResponse response })
             {
                 return response.StatusCode;
             }
         }
 
-        return null;
+        if (exception is not WebSocketException)
+        {
+            return null;
+        }
+
+        try
+        {
+            var uri = new UriBuilder(BuildSocketUri(options)) { Scheme = new Uri(options.BaseUrl).Scheme is "https" or "wss" ? "https" : "http" }.Uri;
+            using var client = new HttpClient();
+            using var request = new HttpRequestMessage(HttpMethod.Get, uri);
+            request.Headers.TryAddWithoutValidation("x-connector-token", options.ConnectorToken);
+            using var response = await client.SendAsync(request, cancellationToken);
+            return response.StatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return null;
+        }
     }
 
     public async Task ReceiveLoopAsync(
