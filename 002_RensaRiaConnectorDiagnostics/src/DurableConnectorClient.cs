@@ -190,7 +190,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         {
             throw new WebSocketException("Socket connection timed out.");
         }
-        catch (WebSocketException exception) when (CloudflareSocketClient.HandshakeStatus(exception) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+        catch (WebSocketException exception) when (exception.InnerException is WebException { Response: HttpWebResponse { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden } })
         {
             throw new UnauthorizedAccessException("Sign in again.");
         }
