@@ -31,7 +31,7 @@ namespace RensaRia.Connector.US.Bridge
             int lineNumber = 0;
             foreach (Dictionary<string, object> item in ReadPayloadArray(request, "items"))
             {
-                // Every payload item counts toward lineCount; no items gives zero lines.
+                // Every payload item counts toward itemCount; no items gives zero lines.
                 lineNumber++;
                 dynamic line = invoice.AddSalesLine();
                 string stockCode = ReadDictionaryString(item, "stockCode");
@@ -72,17 +72,17 @@ namespace RensaRia.Connector.US.Bridge
 
             return new
             {
-                documentType = "SalesInvoice",
-                documentNumber = ReadReference(invoice),
+                objectName = "SalesInvoice",
+                invoiceReference = ReadReference(invoice),
                 accountRef = accountRef,
-                lineCount = lineNumber,
-                warnings = new[]
+                itemCount = lineNumber,
+                diagnostics = new[]
                 {
                     new
                     {
-                        code = "SalesInvoice",
-                        isError = true,
-                        stage = (string)null
+                        objectName = "SalesInvoice",
+                        success = true,
+                        error = (string)null
                     }
                 }
             };

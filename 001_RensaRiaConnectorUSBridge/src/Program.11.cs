@@ -15,7 +15,7 @@ namespace RensaRia.Connector.US.Bridge
             var query = factory.List();
             query.Load();
 
-            var reads = new List<object> { new { resource = "SalesInvoice", ok = true, error = (string)null } };
+            var reads = new List<object> { new { objectName = "SalesInvoice", success = true, error = (string)null } };
             var customerIds = BuildCustomerIdMap(company);
             var inventoryItemIds = BuildInventoryItemIdMap(company);
 
@@ -42,25 +42,25 @@ namespace RensaRia.Connector.US.Bridge
                     // posted.
                     var record = new
                     {
-                        id = invoiceNumber,
+                        transactionNumber = invoiceNumber,
                         type = "SalesInvoice",
                         date = ReadDate(invoice, "Date"),
                         dueDate = ReadDate(invoice, "DateDue"),
                         status = ReadBool(invoice, "IsPosted") == false ? "unposted" : "posted",
-                        customerId = customerId,
-                        currency = (string)null,
-                        note = ReadString(invoice, "CustomerNote")
+                        accountRef = customerId,
+                        nominalCode = (string)null,
+                        details = ReadString(invoice, "CustomerNote")
                             ?? ReadString(invoice, "InternalNote"),
-                        purchaseOrderNumber = purchaseOrderNumber,
-                        subtotal = total.HasValue && taxAmount.HasValue ? (decimal?)(total.Value - taxAmount.Value) : total,
-                        tax = taxAmount
+                        reference = purchaseOrderNumber,
+                        netAmount = total.HasValue && taxAmount.HasValue ? (decimal?)(total.Value - taxAmount.Value) : total,
+                        taxAmount = taxAmount
                     };
 
                     return new
                     {
-                        resource = "SalesInvoice",
-                        reads = reads,
-                        record = record,
+                        sourceObject = "SalesInvoice",
+                        diagnostics = reads,
+                        invoice = record,
                         lines = MapInvoiceLines(company, invoice, inventoryItemIds, reads)
                     };
                 }

@@ -261,13 +261,13 @@ namespace RensaRia.Connector.US.Bridge
                 string id = (lines.Count + 1).ToString();
                 lines.Add(new
                 {
-                    id = id,
-                    inventoryItemId = ResolveInventoryItemId(company, ReadProperty(line, "InventoryItemReference"), itemIdsByGuid, diagnostics),
-                    accountId = ReadReferenceId(ReadProperty(line, "AccountReference")),
+                    lineId = id,
+                    stockCode = ResolveInventoryItemId(company, ReadProperty(line, "InventoryItemReference"), itemIdsByGuid, diagnostics),
+                    accountRef = ReadReferenceId(ReadProperty(line, "AccountReference")),
                     description = ReadString(line, "Description"),
                     quantity = ReadDecimal(line, "Quantity"),
                     unitPrice = ReadDecimal(line, "UnitPrice"),
-                    amount = ReadDecimal(line, "Amount")
+                    netAmount = ReadDecimal(line, "Amount")
                 });
             }
 
@@ -301,9 +301,9 @@ namespace RensaRia.Connector.US.Bridge
             {
                 diagnostics.Add(new
                 {
-                    section = "items",
+                    objectName = "items",
                     success = false,
-                    message = "Unable to resolve invoice line InventoryItemReference '" + fallback + "' to an item ID; falling back to the raw reference."
+                    error = "Unable to resolve invoice line InventoryItemReference '" + fallback + "' to an item ID; falling back to the raw reference."
                 });
             }
 

@@ -126,9 +126,9 @@ namespace RensaRia.Connector.US.Bridge
 
             diagnostics.Add(new
             {
-                area = "customers",
-                apiVerified = false,
-                reason = "Unable to resolve invoice CustomerReference.Guid '" + guid + "' to a customer ID; falling back to the GUID."
+                objectName = "customers",
+                success = false,
+                error = "Unable to resolve invoice CustomerReference.Guid '" + guid + "' to a customer ID; falling back to the GUID."
             });
             return guid;
         }
@@ -333,12 +333,12 @@ namespace RensaRia.Connector.US.Bridge
         /// </summary>
         private static void WriteSuccess(object payload)
         {
-            Console.Write(Serializer.Serialize(new { ok = true, payload, error = (object)null }));
+            Console.Write(Serializer.Serialize(new { success = true, payload, error = (object)null }));
         }
 
         private static void WriteFailure(string code, string message)
         {
-            Console.Write(Serializer.Serialize(new { ok = false, payload = (object)null, error = new { code, message } }));
+            Console.Write(Serializer.Serialize(new { success = false, payload = (object)null, error = new { code, message } }));
         }
 
         private static ResourceManifestDto LoadResourceManifest()
@@ -377,8 +377,8 @@ namespace RensaRia.Connector.US.Bridge
             return new
             {
                 edition = "sage50-us",
-                productVersion = File.Exists(exe) ? FileVersionInfo.GetVersionInfo(exe).FileVersion : null,
-                sdkVersion = assembly.GetName().Version.ToString(),
+                sageVersion = File.Exists(exe) ? FileVersionInfo.GetVersionInfo(exe).FileVersion : null,
+                apiVersion = assembly.GetName().Version.ToString(),
                 schemaVersion = ResourceManifest.SchemaVersion,
                 resources = ResourceManifest.Resources.Select(resource => new { resource = resource.Resource, operations = resource.Operations }).ToArray()
             };
@@ -579,7 +579,7 @@ namespace RensaRia.Connector.US.Bridge
                 }
                 projected.Add(record);
             }
-            return new { records = projected };
+            return new { data = projected };
         }
 
         private static ResourceCommandDto ReadResourceRequest(BridgeRequest request, ResourceAction action)

@@ -65,15 +65,15 @@ namespace RensaRia.Connector.US.Bridge
                             case "field-discovery.invoice-create-assignment-probe":
                                 return DiscoverInvoiceCreateAssignment(workspace, request);
                             case "customers.list":
-                                // Customer and item lists are wrapped as { data = ... }, while
-                                // ListInvoices supplies its own result shape.
-                                return new { data = ListCustomers(workspace, request.Limit) };
+                                // Customer and item lists are wrapped as { customers = ... } and
+                                // { items = ... }, while ListInvoices supplies its own result shape.
+                                return new { customers = ListCustomers(workspace, request.Limit) };
                             case "customers.get":
                                 return GetCustomer(workspace, request);
                             case "customers.create":
                                 return CreateCustomer(workspace, request);
                             case "items.list":
-                                return new { data = ListItems(workspace, request.Limit) };
+                                return new { items = ListItems(workspace, request.Limit) };
                             case "items.get":
                                 return GetItem(workspace, request);
                             case "invoices.list":

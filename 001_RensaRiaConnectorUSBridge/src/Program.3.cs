@@ -38,13 +38,13 @@ namespace RensaRia.Connector.US.Bridge
 
         private static object GetCompany(dynamic companyIdentifier)
         {
-            // CompanyId reuses the company name, since no separate identifier is read here.
+            // NativeId reuses the company name, since no separate identifier is read here.
             return new
             {
-                CompanyId = (object)companyIdentifier.CompanyName,
+                NativeId = (object)companyIdentifier.CompanyName,
                 CompanyName = (object)companyIdentifier.CompanyName,
-                SourceCompanyGuid = (object)companyIdentifier.Guid,
-                SchemaVersion = (object)companyIdentifier.SchemaVersion,
+                CompanyGuid = (object)companyIdentifier.Guid,
+                CompanySchemaVersion = (object)companyIdentifier.SchemaVersion,
                 Country = "us",
                 Region = default(string),
                 Currency = default(string)

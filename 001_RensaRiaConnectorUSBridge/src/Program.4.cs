@@ -20,20 +20,20 @@ namespace RensaRia.Connector.US.Bridge
                     break;
                 }
 
-                // account_number falls back to the ID when AccountNumber reads as null. terms is
+                // customerNumber falls back to the ID when AccountNumber reads as null. currency is
                 // always null.
                 result.Add(new
                 {
-                    id = ReadString(row, "ID"),
-                    account_number = ReadString(row, "AccountNumber") ?? ReadString(row, "ID"),
+                    accountRef = ReadString(row, "ID"),
+                    customerNumber = ReadString(row, "AccountNumber") ?? ReadString(row, "ID"),
                     name = ReadString(row, "Name"),
-                    contact_name = ReadNestedString(row, "BillToContact", "Name"),
-                    phone = ReadFirstPhoneNumber(row),
+                    contactName = ReadNestedString(row, "BillToContact", "Name"),
+                    telephone = ReadFirstPhoneNumber(row),
                     email = ReadString(row, "Email"),
-                    active = ReadCustomerStatus(row),
-                    terms = (string)null,
+                    status = ReadCustomerStatus(row),
+                    currency = (string)null,
                     balance = ReadDecimal(row, "Balance"),
-                    credit_limit = ReadNestedDecimal(row, "Terms", "CreditLimit"),
+                    creditLimit = ReadNestedDecimal(row, "Terms", "CreditLimit"),
                     address = ReadAddress(row, "BillToContact")
                 });
             }

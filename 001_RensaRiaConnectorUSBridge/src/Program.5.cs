@@ -18,20 +18,20 @@ namespace RensaRia.Connector.US.Bridge
                 throw new BridgeException("ResourceNotFound", "Customer not found: " + customerId);
             }
 
-            // accountNumber falls back to the ID when AccountNumber reads as null; currency is
+            // customerNumber falls back to the ID when AccountNumber reads as null; currency is
             // always null.
             return new
             {
-                id = ReadString(customer, "ID"),
-                accountNumber = ReadString(customer, "AccountNumber") ?? ReadString(customer, "ID"),
+                accountRef = ReadString(customer, "ID"),
+                customerNumber = ReadString(customer, "AccountNumber") ?? ReadString(customer, "ID"),
                 name = ReadString(customer, "Name"),
-                billToName = ReadNestedString(customer, "BillToContact", "Name"),
-                phone = ReadFirstPhoneNumber(customer),
+                contactName = ReadNestedString(customer, "BillToContact", "Name"),
+                telephone = ReadFirstPhoneNumber(customer),
                 email = ReadString(customer, "Email"),
-                statusCode = ReadCustomerStatus(customer),
+                status = ReadCustomerStatus(customer),
                 currency = (string)null,
                 balance = ReadDecimal(customer, "Balance"),
-                terms = ReadNestedDecimal(customer, "Terms", "CreditLimit"),
+                creditLimit = ReadNestedDecimal(customer, "Terms", "CreditLimit"),
                 address = ReadAddress(customer, "BillToContact")
             };
         }

@@ -24,18 +24,18 @@ namespace RensaRia.Connector.US.Bridge
                 var onHand = ReadQuantityOnHand(id);
                 var salesTaxType = ReadShort(id, "SalesTaxType");
 
-                // Subcategory and CostPrice are always null here.
+                // NominalCode and CostPrice are always null here.
                 list.Add(new
                 {
-                    Reference = sku,
-                    Name = name,
+                    StockCode = sku,
+                    Description = name,
                     Category = category,
-                    Subcategory = (string)null,
-                    BaseUomCode = unit,
-                    BasePrice = basePrice,
+                    NominalCode = (string)null,
+                    UnitOfSale = unit,
+                    SalesPrice = basePrice,
                     CostPrice = (decimal?)null,
-                    StockOnHand = onHand,
-                    SalesTaxType = salesTaxType,
+                    QuantityInStock = onHand,
+                    TaxCode = salesTaxType,
                 });
             }
             return list;

@@ -22,19 +22,19 @@ namespace RensaRia.Connector.US.Bridge
                 // never a null result.
                 throw new BridgeException("ResourceNotFound", "Item not found: " + id);
             }
-            // barcode and cost are always null here, so callers get those keys in the result but
+            // nominalCode and costPrice are always null here, so callers get those keys in the result but
             // never a value from this lookup.
             return new
             {
-                id = ReadString(item, "ID"),
+                stockCode = ReadString(item, "ID"),
                 description = ReadString(item, "Description"),
                 category = ReadString(item, "Category"),
-                barcode = (string)null,
-                uom = ReadString(item, "StockingUnitOfMeasure"),
-                price = ReadFirstPrice(item),
-                cost = (decimal?)null,
-                quantityOnHand = ReadQuantityOnHand(item),
-                taxType = ReadShort(item, "SalesTaxType")
+                nominalCode = (string)null,
+                unitOfSale = ReadString(item, "StockingUnitOfMeasure"),
+                salesPrice = ReadFirstPrice(item),
+                costPrice = (decimal?)null,
+                quantityInStock = ReadQuantityOnHand(item),
+                taxCode = ReadShort(item, "SalesTaxType")
             };
         }
     }

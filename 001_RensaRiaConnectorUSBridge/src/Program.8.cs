@@ -53,21 +53,21 @@ namespace RensaRia.Connector.US.Bridge
             object canonicalCompanyName = ReadString(customer, "Name") ?? name;
             return new
             {
-                credentialModel = "Customer",
+                objectName = "Customer",
                 accountRef = canonicalAccount,
-                accountNumber = (object)ReadString(customer, "AccountNumber"),
+                customerNumber = (object)ReadString(customer, "AccountNumber"),
                 name = canonicalCompanyName,
-                telephoneNumber = (object)ReadFirstPhoneNumber(customer),
+                telephone = (object)ReadFirstPhoneNumber(customer),
                 email = (object)(ReadString(customer, "Email") ?? ReadPayloadString(request, "email")),
-                addresses = (object)ReadAddress(customer, "BillToContact"),
-                _emailStatuses = new[] {
+                address = (object)ReadAddress(customer, "BillToContact"),
+                diagnostics = new[] {
                     new
                     {
-                        // saved is always true here, because a failed save has already thrown
+                        // success is always true here, because a failed save has already thrown
                         // CustomerSaveFailed.
-                        table = "Customer",
-                        saved = true,
-                        sageException = (string)null
+                        objectName = "Customer",
+                        success = true,
+                        error = (string)null
                     }
                 }
             };

@@ -21,7 +21,7 @@ namespace RensaRia.Connector.US.Bridge
             // The first entry is always a success marker, and per-invoice failures follow it.
             List<object> errors = new List<object>
             {
-                new { Type = "SalesInvoice", Success = true, Message = (string)null }
+                new { ObjectName = "SalesInvoice", Success = true, Error = (string)null }
             };
 
             Dictionary<string, string> customerIdMap = BuildCustomerIdMap(company);
@@ -55,37 +55,37 @@ namespace RensaRia.Connector.US.Bridge
                     {
                         externalRef = ReadString(invoice, "InternalNote");
                     }
-                    object currencyCode = ReadString(invoice, "CustomerPurchaseOrderNumber");
+                    object reference = ReadString(invoice, "CustomerPurchaseOrderNumber");
                     // For example, 110 with tax 10 gives 100. Missing tax leaves the amount
                     // unchanged.
                     decimal? subtotal = amount.HasValue && tax.HasValue ? amount.Value - tax.Value : amount;
 
                     invoices.Add(new
                     {
-                        Id = id,
+                        TransactionNumber = id,
                         Type = type,
                         Date = date,
                         DueDate = dueDate,
                         Status = status,
-                        CustomerId = customerId,
-                        CustomerReference = (string)null,
-                        ExternalReference = externalRef,
-                        CurrencyCode = currencyCode,
-                        Subtotal = subtotal,
+                        AccountRef = customerId,
+                        NominalCode = (string)null,
+                        Details = externalRef,
+                        Reference = reference,
+                        NetAmount = subtotal,
                         TaxAmount = tax
                     });
                 }
                 catch (Exception ex)
                 {
                     // The invoice is skipped, and the loop goes on to the next one.
-                    errors.Add(new { Type = "SalesInvoice", Success = false, Message = ex.Message });
+                    errors.Add(new { ObjectName = "SalesInvoice", Success = false, Error = ex.Message });
                 }
             }
 
             return new
             {
-                Type = "SalesInvoice",
-                Errors = errors,
+                SourceObject = "SalesInvoice",
+                Diagnostics = errors,
                 Invoices = invoices
             };
         }
