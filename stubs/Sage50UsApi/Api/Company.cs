@@ -122,6 +122,8 @@ namespace Sage.Peachtree.API
         internal T Load<T>(Guid id) where T : Entity, new()
             => All<T>().FirstOrDefault(entity => entity.KeyGuid == id) ?? throw new RecordNotFoundException(typeof(T).Name + " " + id.ToString("D") + " does not exist.");
 
+        internal bool Writable => (new DirectoryInfo(_folder).Attributes & FileAttributes.ReadOnly) == 0;
+
         internal bool Exists(Entity entity) => Rows(entity.GetType()).Any(row => KeyOf(row) == entity.KeyGuid);
 
         internal void Save(Entity entity)

@@ -62,7 +62,8 @@ namespace Sage.Peachtree.API
         /// <summary>A record that was never saved cannot be deleted.</summary>
         public bool IsDeleteAllowed => Owner.Store.Exists(this);
 
-        public virtual bool IsSaveAllowed => true;
+        /// <summary>Records can be saved while the company folder is writable.</summary>
+        public bool IsSaveAllowed => Owner.Store.Writable;
 
         public virtual void Validate() { }
 
