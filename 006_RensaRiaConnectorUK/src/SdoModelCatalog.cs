@@ -47,8 +47,8 @@ internal static partial class SdoModelCatalog
         name.ToLowerInvariant(),
         match => match.Groups[1].Value.ToUpperInvariant());
 
-    [GeneratedRegex("_([a-z0-9])", RegexOptions.CultureInvariant)]
-    private static partial Regex Underscore();
+    private static readonly Regex UnderscorePattern = new("_([a-z0-9])", RegexOptions.CultureInvariant);
+    private static Regex Underscore() => UnderscorePattern;
 
     internal static Dictionary<string, object?> ValidateWrite(SdoWriteValidationDto request)
     {
@@ -63,14 +63,14 @@ internal static partial class SdoModelCatalog
             // Key fields are rejected only on Update. A Delete must supply them, as checked below.
             if (!fields.TryGetValue(item.Key, out var field) ||
                 !request.Definition.Writable.Contains(field.Name) ||
-                (request.Operation == DurableOperation.Update && request.Definition.Keys.Contains(field.Name)))
+                (request.Operation == DurableOperation.UkUpdate && request.Definition.Keys.Contains(field.Name)))
             {
                 throw new ArgumentException($"Field {item.Key} is not writable in this Sage version.");
             }
             result.Add(field.Name, ValidateValue(field, item.Value));
         }
         // A Delete needs every key field present with a non-blank value.
-        if (request.Operation == DurableOperation.Delete && request.Definition.Keys.Any(key =>
+        if (request.Operation == DurableOperation.UkDelete && request.Definition.Keys.Any(key =>
             !result.TryGetValue(key, out var value) || string.IsNullOrWhiteSpace(Convert.ToString(value, CultureInfo.InvariantCulture))))
         {
             throw new ArgumentException("A record reference is required.");

@@ -4,6 +4,20 @@ using RensaRia.Adapter.Abstractions.Generated;
 
 namespace RensaRia.Connector.UK;
 
+public enum DiagnosticCheck
+{
+    Connection,
+    Customers,
+    Items,
+}
+
+public enum DiagnosticStatus
+{
+    Passed,
+    Failed,
+    Skipped,
+}
+
 public sealed record DiagnosticResult(DiagnosticCheck Check, DiagnosticStatus Status, string Detail);
 public sealed record DiagnosticConnection(string DataPath, string Username, string Password, int SdoMajorVersion)
 {
