@@ -50,10 +50,41 @@ public sealed class CloudflareSocketClient
             socket.Dispose();
             throw new UnauthorizedAccessException("Sign in again to reconnect this PC.", exception);
         }
+        catch (WebSocketException exception) when (HandshakeStatus(exception) is null)
+        {
+            socket.Dispose();
+            if (await RefusalStatusAsync(options, cancellationToken) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                throw new UnauthorizedAccessException("Sign in again to reconnect this PC.", exception);
+            }
+
+            throw;
+        }
         catch
         {
             socket.Dispose();
             throw;
+        }
+    }
+
+    /// <summary>
+    /// Mono's ClientWebSocket keeps no status of a refused handshake: the same address is asked
+    /// over HTTP with the same token. Null when that cannot be had either.
+    /// </summary>
+    private async Task<HttpStatusCode?> RefusalStatusAsync(ConnectorOptions options, CancellationToken cancellationToken)
+    {
+        var uri = BuildSocketUri(options);
+        using var client = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(uri) { Scheme = uri.Scheme == "wss" ? "https" : "http" }.Uri);
+        request.Headers.Add("x-connector-token", options.ConnectorToken);
+        try
+        {
+            using var response = await client.SendAsync(request, cancellationToken);
+            return response.StatusCode;
+        }
+        catch (HttpRequestException)
+        {
+            return null;
         }
     }
 

@@ -233,7 +233,6 @@ internal sealed class BridgeUsSdkRuntime : IUsSdkRuntime
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
-                StandardInputEncoding = new UTF8Encoding(false),
                 StandardOutputEncoding = Encoding.UTF8,
                 StandardErrorEncoding = Encoding.UTF8
             };
@@ -251,9 +250,11 @@ internal sealed class BridgeUsSdkRuntime : IUsSdkRuntime
                     ? ReadSnapshotOutputAsync(process.StandardOutput, token)
                     : process.StandardOutput.ReadToEndAsync(token);
                 var errorTask = process.StandardError.ReadToEndAsync(token);
-                await process.StandardInput.WriteAsync(requestJson.AsMemory(), token).ConfigureAwait(false);
-                // Closing stdin marks the end of the request for the bridge.
-                process.StandardInput.Close();
+                // UTF-8 without a BOM; closing stdin marks the end of the request for the bridge.
+                using (var input = new StreamWriter(process.StandardInput.BaseStream, new UTF8Encoding(false)))
+                {
+                    await input.WriteAsync(requestJson.AsMemory(), token).ConfigureAwait(false);
+                }
                 output = await outputTask.ConfigureAwait(false);
                 await process.WaitForExitAsync(token).ConfigureAwait(false);
                 var error = await errorTask.ConfigureAwait(false);

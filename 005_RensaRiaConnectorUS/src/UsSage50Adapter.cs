@@ -228,7 +228,7 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
         return ExecuteWithSession(cancellationToken, session =>
         {
             UsInvoiceGetResult? invoiceResult = session.GetInvoice(id, cancellationToken);
-            if (invoiceResult is null)
+            if (invoiceResult?.Invoice is null)
             {
                 return NotFoundFailure($"Invoice not found: {id}", null);
             }
@@ -452,7 +452,7 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
             customer.Email,
             customer.Telephone,
             customer.Status,
-            new NeutralAddress(
+            customer.Address is null ? null : new NeutralAddress(
                 customer.Address.Line1,
                 customer.Address.Line2,
                 customer.Address.Line3,
