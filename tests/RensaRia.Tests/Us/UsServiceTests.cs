@@ -60,6 +60,7 @@ public sealed class UsServiceTests(CloudAndUsService cloud) : IClassFixture<Clou
     {
         var refusedLog = cloud.StartService("--Connector:UsRuntimeMode=sometimes");
         Assert.True(cloud.LastStarted.Process.WaitForExit(30000), Text(refusedLog));
+        cloud.LastStarted.Process.WaitForExit(); // drains the redirected output
         Assert.NotEqual(0, cloud.LastStarted.Process.ExitCode);
         Assert.Contains("Connector:UsRuntimeMode to be one of 'fail', 'fake', or 'live', but found 'sometimes'", Text(refusedLog));
 

@@ -1,0 +1,66 @@
+using System.Text.Json;
+using Microsoft.Extensions.Logging.Abstractions;
+using RensaRia.Adapter.Abstractions.Generated;
+using RensaRia.Connector.Common;
+using RensaRia.Connector.US;
+using Xunit;
+
+namespace RensaRia.Tests.Us;
+
+/// <summary>
+/// Live mode: UsSage50Adapter over BridgeUsSdkSession, which starts the built bridge for every call,
+/// against the stand-in SDK and a temp copy of its sample company. The runtime's Windows x86 check
+/// cannot pass here, so the sessions are handed to the adapter directly.
+/// </summary>
+public sealed class UsLiveModeTests : IDisposable
+{
+    private static readonly string Output = Path.GetDirectoryName(new Uri(typeof(UsLiveModeTests).Assembly.CodeBase).LocalPath)!;
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "rensaria-us-live-" + Guid.NewGuid().ToString("N"));
+
+    public UsLiveModeTests()
+    {
+        var source = Path.Combine(Output, "Sage50UsApi");
+        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(_root, file.Substring(source.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+    }
+
+    public void Dispose() => Directory.Delete(_root, true);
+
+    private sealed class BridgeSessions(ConnectorOptions options, string bridgePath) : IUsSdkRuntime
+    {
+        public UsEnvironmentValidationResult ValidateEnvironment() => new(true);
+
+        public IUsSdkSession CreateSession(CancellationToken cancellationToken) => new BridgeUsSdkRuntime.BridgeUsSdkSession(options, bridgePath);
+    }
+
+    [Fact]
+    public void Live_mode_answers_through_the_bridge_and_the_sdk_stand_in()
+    {
+        var options = new ConnectorOptions
+        {
+            ConnectorType = "sage50-us", Region = "us", SageApplicationId = "rensaria-connector",
+            Sage50UsCompanyPath = Path.Combine(_root, "Company", "Sample"), Sage50UsApiDirectory = Path.Combine(_root, "API")
+        };
+        var adapter = new UsSage50Adapter(new BridgeSessions(options, Path.Combine(Output, "Connector.US.Bridge.exe")), NullLogger<UsSage50Adapter>.Instance);
+        JsonElement Run(string operation, string payload = "null")
+        {
+            var result = adapter.ExecuteAsync(new CommandRequestEnvelope("command.request", ConnectorProtocolConstants.SchemaVersion, "m1", "c1",
+                "a1", "n1", "us", "sage50-us", operation, JsonDocument.Parse(payload).RootElement, 60000, null, DateTimeOffset.UtcNow), default).Result;
+            Assert.True(result.Success, result.Error?.Message);
+            return result.Payload!.Value;
+        }
+
+        Assert.Equal("Sample Company", Run("company.get").GetProperty("name").GetString());
+        Assert.Contains("HARBOR", Run("customers.list").GetProperty("data").EnumerateArray().Select(customer => customer.GetProperty("code").GetString()));
+        Assert.NotEmpty(Run("us.list", """{"resource":"items"}""").GetProperty("records").EnumerateArray());
+        Assert.Equal("2026.1.0.0", Run("info.get").GetProperty("apiVersion").GetString());
+
+        var snapshot = adapter.ReadSnapshot(new UsSnapshotRequestDto(UsResource.Customers, CancellationToken.None));
+        Assert.Equal("sage50-us:6f1c2a4e-8b3d-4e55-9a10-2c7d5e0b9f31", snapshot.Identity);
+        Assert.NotEmpty(snapshot.Records);
+    }
+}
