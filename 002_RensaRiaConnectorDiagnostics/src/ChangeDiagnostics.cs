@@ -56,7 +56,7 @@ internal sealed class ChangeJournal
             // No journal, a changed identity or schema version, or a sequence going backwards
             // starts a new baseline.
             var baseline=old is null||old.Snapshot.Identity!=input.Snapshot.Identity||old.Snapshot.SchemaVersion!=input.Snapshot.SchemaVersion||input.Snapshot.Sequence<old.Snapshot.Sequence;
-            // A rebaseline emits one Invalidated event for "*" and drops undelivered batches.
+            // A rebaseline emits one Reset event for "*" and drops undelivered batches.
             if (baseline) events.Add(Event(ResourceChangeType.Reset,"*",null));
             if (old is not null&&!baseline)
             {

@@ -452,7 +452,7 @@ internal sealed class ConnectorForm : Form
             await StopWorker();
             var results = await LocalSageProcess.CheckAsync(request.Company, request.CancellationToken);
             request.CancellationToken.ThrowIfCancellationRequested();
-            // A check passes only with exactly three results, all Ok. Anything else returns the
+            // A check passes only with exactly three results, all Passed. Anything else returns the
             // results to the page without saving. ApplyCheckResults uses the same rule.
             if (results.Count != 3 || results.Any(result => result.Status != DiagnosticStatus.Passed))
                 return results;
@@ -558,7 +558,7 @@ internal sealed class ConnectorForm : Form
         _sage = success ? SageAccessState.Ready : SageAccessState.NeedsAttention;
         _message.Text = success ? ""
             : "Sage access failed. Open Company to check the folder and credentials, or use Troubleshooting.";
-        // Skipped checks leave no record. Customers and Stock map to read activities, and every
+        // Skipped checks leave no record. Customers and Items map to read activities, and every
         // other check counts as a connection check.
         foreach (var result in results.Where(result => result.Status != DiagnosticStatus.Skipped))
             _settings.Record(new(

@@ -45,7 +45,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
     private readonly Task _execution;
     private readonly Task _polling;
     /// <summary>
-    /// Set once, after the server reports UpdateRequired, and never reset. From then on, Hello
+    /// Set once, after the server reports UnsupportedOperation, and never reset. From then on, Hello
     /// offers only read operations and no features, and change batches are not sent.
     /// </summary>
     private bool _legacyProtocol;
@@ -442,7 +442,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
             }
 
             // The throw makes the transport reconnect, this time with the legacy hello. A second
-            // UpdateRequired is treated as a plain rejection.
+            // UnsupportedOperation is treated as a plain rejection.
             if (error.Code == DurableProtocolError.UnsupportedOperation && !_legacyProtocol)
             {
                 _legacyProtocol = true;

@@ -108,7 +108,7 @@ internal static class Program
                     throw new ArgumentException("Choose an SDO version and enter a Sage username.");
                 }
                 // The result is discarded. Any exception from this call becomes the failed
-                // SageLinked result below.
+                // Connection result below.
                 _ = SdoInstallationDiscovery.Select(SdoInstallationDiscovery.Detect(), System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture, request.SdoMajorVersion);
             }
             using var session = new LocalSageSession(request);
