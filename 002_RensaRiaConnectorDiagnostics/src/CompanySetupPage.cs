@@ -83,6 +83,10 @@ internal sealed class CompanySetupPage : ConnectorPage
         var applicationIdLabel = NativeLayout.AddField(page, "Sage application ID", _applicationId);
         NativeLayout.Add(page, _advanced);
         _advancedOptions.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
+        // Grows to its fields, as the page does, instead of filling a row as a small scrolled box.
+        _advancedOptions.AutoScroll = false; _advancedOptions.AutoSize = true;
+        // Hidden until the link or a needed choice shows it, so the link text matches it.
+        ShowAdvanced(false);
         NativeLayout.AddField(_advancedOptions, "Sage edition", _edition);
         var runtimeLabel = NativeLayout.AddField(_advancedOptions, "Sage version", _runtime);
         NativeLayout.Add(page, _advancedOptions);
@@ -144,7 +148,8 @@ internal sealed class CompanySetupPage : ConnectorPage
         void ResolveRuntime()
         {
             // Only UK picks a runtime from the company folder.
-            if (SelectedEdition != ConnectorEdition.UK) return;
+            // Leaving UK also drops its install hint, which only ApplyEdition would set again.
+            if (SelectedEdition != ConnectorEdition.UK) { _message.Text = ""; return; }
             var path = (_company.SelectedItem as string ?? _company.Text).Trim().TrimEnd('\\', '/');
             _runtime.SelectedItem = CompanySetupSelection.ResolveRuntime(new CompanyRuntimeSelectionDto(
                 inventory!, saved, path, RuntimeInformation.ProcessArchitecture));

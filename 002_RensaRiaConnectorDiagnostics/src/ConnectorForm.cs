@@ -96,7 +96,7 @@ internal sealed class ConnectorForm : Form
         _store = request.SettingsStore;
         Text = DesktopBranding.Current.Name;
         Font = new Font("Segoe UI", 10F);
-        Icon = Icon.ExtractAssociatedIcon(Environment.ProcessPath!) ?? SystemIcons.Application;
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath) ?? SystemIcons.Application;
         _tray.Icon = Icon;
         BackColor = SystemColors.Window;
         ForeColor = SystemColors.WindowText;
@@ -115,6 +115,9 @@ internal sealed class ConnectorForm : Form
         // A saved company starts as Unchecked. The Shown handler runs the check.
         _sage = _settings.Company is null ? SageAccessState.Missing : SageAccessState.Unchecked;
         var activityPanel = NativeLayout.Stack();
+        // The list scrolls itself. Mono's scrolling layout keeps the list row's earlier height when
+        // the message above it appears, which pushes the primary button out of view.
+        activityPanel.AutoScroll = false;
         var export = NativeLayout.Button("&Export last 24 hours");
         export.Click += (_, _) => ExportActivity();
         NativeLayout.Add(activityPanel, NativeLayout.Header("Activity", export));
@@ -322,7 +325,9 @@ internal sealed class ConnectorForm : Form
         // Widths scale from 96 DPI. At 144 DPI the factor is 1.5, giving Time 78 and Result 150.
         // Action takes the rest after the scrollbar and a 12-pixel margin, but never less than
         // 150.
-        var dpi = DeviceDpi / 96F;
+        // Mono's WinForms has no DeviceDpi: the screen's DPI comes from a desktop Graphics.
+        using var screen = Graphics.FromHwnd(IntPtr.Zero);
+        var dpi = screen.DpiX / 96F;
         _activity.Columns[0].Width = (int)(52 * dpi);
         _activity.Columns[2].Width = (int)(100 * dpi);
         _activity.Columns[1].Width = Math.Max(
@@ -956,7 +961,8 @@ internal sealed class ConnectorForm : Form
 
     private void PageBusyChanged(object? sender, EventArgs e)
     {
-        RefreshNavigation();
+        // Render also refreshes navigation; the headline shows "Checking Sage" only while the page is busy.
+        Render();
     }
 
     private void RefreshNavigation()

@@ -22,7 +22,7 @@ internal static class WindowsStartup
         if (enabled)
         {
             // Quoted, so a path with spaces still runs.
-            key.SetValue(ValueName, $"\"{Environment.ProcessPath}\" --tray");
+            key.SetValue(ValueName, $"\"{Application.ExecutablePath}\" --tray");
         }
         else
         {
