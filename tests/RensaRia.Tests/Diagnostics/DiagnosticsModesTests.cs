@@ -92,6 +92,31 @@ public class DiagnosticsModesTests : IDisposable
         Assert.True(runtime.GetProperty("engineExists").GetBoolean());
     }
 
+    /// <summary>
+    /// Mono's shared application data folder is /usr/share (writable as root, as CI runs).
+    /// </summary>
+    [Fact]
+    public void Detect_lists_the_ACCDATA_folders_of_the_registered_versions_only()
+    {
+        var vendor = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "rensaria-test-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            foreach (var folder in new[] { "Accounts/V32/Acme/ACCDATA", "Accounts/V32/NoData", "Accounts/V29/Old/ACCDATA" })
+                Directory.CreateDirectory(Path.Combine(vendor, folder));
+            RegisterEngine();
+
+            var (exitCode, output) = Run("--detect");
+
+            Assert.Equal(0, exitCode);
+            Assert.Equal([Path.Combine(vendor, "Accounts", "V32", "Acme", "ACCDATA")], JsonDocument.Parse(output).RootElement.GetProperty("companyPaths")
+                .EnumerateArray().Select(path => path.GetString()).Where(path => path!.StartsWith(vendor)));
+        }
+        finally
+        {
+            Directory.Delete(vendor, true);
+        }
+    }
+
     [Fact]
     public void Probe_of_a_UK_company_prints_three_rows_without_the_password()
     {
