@@ -25,7 +25,7 @@ internal static class NativePairing
         string projectId = DesktopBranding.Current.ProjectId;
         using var http = DesktopEndpoints.CreateHttpClient();
         using var response = await http.PostAsJsonAsync(
-            "https://pairing-service.example/connector/v2/pairing/inspect",
+            $"{DesktopEndpoints.PairingService}/connector/v2/pairing/inspect",
             new InspectPairingRequestDto(code, projectId),
             DurableProtocol.Json, cancellationToken);
         if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
@@ -67,7 +67,7 @@ internal static class NativePairing
             throw new InvalidOperationException("This code was used with another Sage company. Get a new code to change companies.");
         using var http = DesktopEndpoints.CreateHttpClient();
         using var response = await http.PostAsJsonAsync(
-            "https://pairing-service.example/connector/v2/pairing/claim",
+            $"{DesktopEndpoints.PairingService}/connector/v2/pairing/claim",
             new ClaimPairingRequestDto(code, projectId, registration.InstallationId, company.Id, company.Edition, registration.Secret),
             DurableProtocol.Json, cancellationToken);
         if (response.StatusCode == System.Net.HttpStatusCode.Forbidden)
@@ -81,7 +81,7 @@ internal static class NativePairing
         // The id depends only on the project and installation id, so retries of one registration
         // give the same id and token store key.
         var connectionId = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes($"{projectId}\n{registration.InstallationId}"))).ToLowerInvariant();
-        var login = new SavedLogin(connectionId, "urn:boost:sage:installation", projectId, preview.ProjectName, "https://pairing-service.example")
+        var login = new SavedLogin(connectionId, DesktopEndpoints.DeviceIssuer, projectId, preview.ProjectName, DesktopEndpoints.PairingService)
         {
             Authentication = NativeAuthentication.Pairing,
             InstallationId = registration.InstallationId,

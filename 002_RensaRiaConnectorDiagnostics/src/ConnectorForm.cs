@@ -7,7 +7,7 @@ namespace RensaRia.Connector.Diagnostics;
 
 internal sealed class ConnectorForm : Form
 {
-    internal const string PortalUrl = "https://portal.example";
+    internal static readonly string PortalUrl = DesktopEndpoints.CloudUrl ?? "https://portal.example";
     private readonly DesktopSettingsStore _store;
     private readonly DesktopSettings _settings;
     private readonly CancellationTokenSource _lifetime = new();

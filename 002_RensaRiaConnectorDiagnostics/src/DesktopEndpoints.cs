@@ -5,10 +5,18 @@ namespace RensaRia.Connector.Diagnostics;
 
 internal static class DesktopEndpoints
 {
-    public const string Issuer = "https://auth.connector.example/realms/desktop-connect";
+    /// <summary>
+    /// The environment variable RENSARIA_CLOUD_URL, when set, replaces the .example hosts of the
+    /// issuer, the API, the pairing service and the portal; unset, they stay as they are.
+    /// </summary>
+    public static readonly string? CloudUrl = Environment.GetEnvironmentVariable("RENSARIA_CLOUD_URL") is { Length: > 0 } url
+        ? url.TrimEnd('/')
+        : null;
+    public static readonly string Issuer = (CloudUrl ?? "https://auth.connector.example") + "/realms/desktop-connect";
     public const string DeviceIssuer = "urn:boost:sage:installation";
     public const string ClientId = "your-client-id";
-    public const string Api = "https://connector-api.example";
+    public static readonly string Api = CloudUrl ?? "https://connector-api.example";
+    public static readonly string PairingService = CloudUrl ?? "https://pairing-service.example";
 
     public static string DataDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

@@ -172,7 +172,8 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         socket.Options.SetRequestHeader("Authorization", "Bearer " + token.AccessToken);
         var builder = new UriBuilder(new Uri(new Uri(_options.Login.BaseUrl), Path("socket")))
         {
-            Scheme = "wss"
+            // The scheme follows the base address: http gives ws, https gives wss.
+            Scheme = new Uri(_options.Login.BaseUrl).Scheme == "http" ? "ws" : "wss"
         };
         _state.ReportConnection(CloudConnectionState.Connecting);
         using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);

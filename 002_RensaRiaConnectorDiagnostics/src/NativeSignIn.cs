@@ -68,12 +68,12 @@ internal static class NativeSignIn
         // a positive lifetime are required.
         if (string.IsNullOrEmpty(tokens.AccessToken) || string.IsNullOrEmpty(tokens.RefreshToken) || string.IsNullOrEmpty(tokens.IdToken) || tokens.ExpiresIn <= 0)
         {
-            throw new InvalidDataException("Sign-in did not return offline access.");
+            throw new DesktopSignInException("Sign-in did not return offline access.");
         }
         var configuration = await new ConfigurationManager<OpenIdConnectConfiguration>(
             $"{DesktopEndpoints.Issuer}/.well-known/openid-configuration",
             new OpenIdConnectConfigurationRetriever(),
-            new HttpDocumentRetriever(http) { RequireHttps = true }).GetConfigurationAsync(cancellationToken);
+            new HttpDocumentRetriever(http) { RequireHttps = DesktopEndpoints.Issuer.StartsWith("https:", StringComparison.Ordinal) }).GetConfigurationAsync(cancellationToken);
         // MapInboundClaims is off so the raw claim names "nonce", "sub" and "email" stay as they
         // are for FindFirst below.
         var identity = new JwtSecurityTokenHandler { MapInboundClaims = false }.ValidateToken(tokens.IdToken, new TokenValidationParameters
@@ -93,9 +93,9 @@ internal static class NativeSignIn
         // The nonce ties this ID token to this sign-in attempt. The comparison runs in fixed time.
         if (!FixedEquals(identity.FindFirst("nonce")?.Value, nonce))
         {
-            throw new InvalidDataException("Sign-in response did not match this window.");
+            throw new DesktopSignInException("Sign-in response did not match this window.");
         }
-        var subject = identity.FindFirst("sub")?.Value ?? throw new InvalidDataException("Sign-in has no user.");
+        var subject = identity.FindFirst("sub")?.Value ?? throw new DesktopSignInException("Sign-in has no user.");
         var displayName = identity.FindFirst("email")?.Value ?? identity.FindFirst("preferred_username")?.Value ?? "Ledgerbridge account";
         return new(
             new SavedLogin(DesktopEndpoints.IdentityId(subject), DesktopEndpoints.Issuer, subject, displayName, DesktopEndpoints.Api),
