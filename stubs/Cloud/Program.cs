@@ -8,12 +8,14 @@
 //   GET  /admin/connections/{connectionId}/frames  -> every frame the connector sent (?type= filters)
 // It relays: commands go out as queued and frames are kept as they came; nothing is answered for
 // the connector. State lives in memory only.
+// v2 part (the desktop app) and the sign-in provider: CloudV2.cs and SignIn.cs.
 using System.Collections.Concurrent;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using RensaRia.Adapter.Abstractions.Generated;
+using RensaRia.Stubs.Cloud;
 
 var builder = WebApplication.CreateBuilder(args);
 var app = builder.Build();
@@ -184,6 +186,8 @@ app.Map("/internal/accounts/{accountId}/connections/{connectionId}/socket", asyn
     return Results.Empty;
 });
 
+app.MapCloudV2();
+app.MapSignIn();
 app.Run();
 
 record NewPairing(string? Code, string? DisplayName);
