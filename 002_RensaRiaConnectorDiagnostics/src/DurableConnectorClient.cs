@@ -191,9 +191,19 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         {
             throw new WebSocketException("Socket connection timed out.");
         }
-        catch (WebSocketException exception) when (exception.InnerException is WebException { Response: HttpWebResponse { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden } })
+        catch (WebSocketException exception)
         {
-            throw new UnauthorizedAccessException("Sign in again.");
+            // Mono gives no status on a refused handshake, so the same address is then asked once
+            // more over plain HTTP with the same token to learn it.
+            using var probe = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(builder.Uri) { Scheme = builder.Scheme == "ws" ? "http" : "https" }.Uri);
+            probe.Headers.Authorization = new("Bearer", token.AccessToken);
+            var status = exception.InnerException is WebException { Response: HttpWebResponse response } ? response.StatusCode
+                : (await _http.SendAsync(probe, lifetime.Token)).StatusCode;
+            if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                throw new UnauthorizedAccessException("Sign in again.");
+            }
+            throw;
         }
         await Send(socket, Hello(), lifetime.Token);
         // Time spent before this connection must not count against the 60 s silence limit.

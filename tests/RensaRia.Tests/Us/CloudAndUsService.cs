@@ -14,14 +14,17 @@ namespace RensaRia.Tests.Us;
 /// </summary>
 public sealed class CloudAndUsService : IDisposable
 {
-    private static readonly string Root = FindRoot();
+    internal static readonly string Root = FindRoot();
     private readonly List<(Process Process, StringBuilder Output)> _processes = [];
     private readonly HttpClient _http = new();
 
-    public CloudAndUsService()
+    public CloudAndUsService() : this($"http://127.0.0.1:{FreePort()}")
     {
-        var port = FreePort();
-        BaseUrl = $"http://127.0.0.1:{port}";
+    }
+
+    internal CloudAndUsService(string baseUrl)
+    {
+        BaseUrl = baseUrl;
         Start("dotnet", $"\"{Built("stubs/Cloud", "net10.0/Cloud.dll")}\" --urls {BaseUrl} --HeartbeatIntervalMs=500", Root);
         Until(() => _http.GetAsync(BaseUrl + "/connector/v1/pairings/none").Result.StatusCode == HttpStatusCode.NotFound, "the cloud stand-in to listen");
     }
@@ -93,7 +96,9 @@ public sealed class CloudAndUsService : IDisposable
         _http.Dispose();
     }
 
-    private JsonNode Post(string path, string json) =>
+    internal JsonNode Get(string path) => JsonNode.Parse(_http.GetStringAsync(BaseUrl + path).Result)!;
+
+    internal JsonNode Post(string path, string json) =>
         JsonNode.Parse(_http.PostAsync(BaseUrl + path, new StringContent(json, Encoding.UTF8, "application/json")).Result
             .EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result)!;
 
@@ -128,7 +133,7 @@ public sealed class CloudAndUsService : IDisposable
             .OrderByDescending(File.GetLastWriteTimeUtc)
             .First();
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
