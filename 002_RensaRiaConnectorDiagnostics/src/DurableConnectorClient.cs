@@ -193,12 +193,16 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         }
         catch (WebSocketException exception)
         {
-            // Mono gives no status on a refused handshake, so the same address is then asked once
-            // more over plain HTTP with the same token to learn it.
-            using var probe = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(builder.Uri) { Scheme = builder.Scheme == "ws" ? "http" : "https" }.Uri);
-            probe.Headers.Authorization = new("Bearer", token.AccessToken);
-            var status = exception.InnerException is WebException { Response: HttpWebResponse response } ? response.StatusCode
-                : (await _http.SendAsync(probe, lifetime.Token)).StatusCode;
+            var status = (exception.InnerException as WebException)?.Response is HttpWebResponse response ? response.StatusCode : default(HttpStatusCode?);
+            if (status is null)
+            {
+                // Mono gives no status on a refused handshake, so the same address is asked once
+                // more over plain HTTP with the same token to learn it.
+                using var probe = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(builder.Uri) { Scheme = builder.Scheme == "ws" ? "http" : "https" }.Uri);
+                probe.Headers.Authorization = new("Bearer", token.AccessToken);
+                using var answer = await _http.SendAsync(probe, lifetime.Token);
+                status = answer.StatusCode;
+            }
             if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {
                 throw new UnauthorizedAccessException("Sign in again.");
