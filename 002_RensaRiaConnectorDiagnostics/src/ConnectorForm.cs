@@ -7,7 +7,7 @@ namespace RensaRia.Connector.Diagnostics;
 
 internal sealed class ConnectorForm : Form
 {
-    internal const string PortalUrl = "https://portal.example";
+    internal static readonly string PortalUrl = DesktopEndpoints.CloudUrl ?? "https://portal.example";
     private readonly DesktopSettingsStore _store;
     private readonly DesktopSettings _settings;
     private readonly CancellationTokenSource _lifetime = new();
@@ -396,7 +396,8 @@ internal sealed class ConnectorForm : Form
 
     private void OpenBrowser(string url)
     {
-        try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true }); }
+        // Mono cannot open an address through the shell; off Windows the desktop's opener is run.
+        try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true }); }
         catch (Exception)
         {
             _message.Text = "Could not open your browser. Set a default browser in Windows Settings, then try again.";

@@ -172,7 +172,8 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         socket.Options.SetRequestHeader("Authorization", "Bearer " + token.AccessToken);
         var builder = new UriBuilder(new Uri(new Uri(_options.Login.BaseUrl), Path("socket")))
         {
-            Scheme = "wss"
+            // The scheme follows the base address: http gives ws, https gives wss.
+            Scheme = new Uri(_options.Login.BaseUrl).Scheme == "http" ? "ws" : "wss"
         };
         _state.ReportConnection(CloudConnectionState.Connecting);
         using var lifetime = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token);
@@ -190,9 +191,23 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         {
             throw new WebSocketException("Socket connection timed out.");
         }
-        catch (WebSocketException exception) when (exception.InnerException is WebException { Response: HttpWebResponse { StatusCode: HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden } })
+        catch (WebSocketException exception)
         {
-            throw new UnauthorizedAccessException("Sign in again.");
+            var status = (exception.InnerException as WebException)?.Response is HttpWebResponse response ? response.StatusCode : default(HttpStatusCode?);
+            if (status is null)
+            {
+                // Mono gives no status on a refused handshake, so the same address is asked once
+                // more over plain HTTP with the same token to learn it.
+                using var probe = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(builder.Uri) { Scheme = builder.Scheme == "ws" ? "http" : "https" }.Uri);
+                probe.Headers.Authorization = new("Bearer", token.AccessToken);
+                using var answer = await _http.SendAsync(probe, lifetime.Token);
+                status = answer.StatusCode;
+            }
+            if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            {
+                throw new UnauthorizedAccessException("Sign in again.");
+            }
+            throw;
         }
         await Send(socket, Hello(), lifetime.Token);
         // Time spent before this connection must not count against the 60 s silence limit.
