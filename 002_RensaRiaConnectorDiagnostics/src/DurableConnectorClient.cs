@@ -193,17 +193,9 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         }
         catch (WebSocketException exception)
         {
-            var status = (exception.InnerException as WebException)?.Response is HttpWebResponse response ? response.StatusCode : default(HttpStatusCode?);
-            if (status is null)
-            {
-                // Mono gives no status on a refused handshake, so the same address is asked once
-                // more over plain HTTP with the same token to learn it.
-                using var probe = new HttpRequestMessage(HttpMethod.Get, new UriBuilder(builder.Uri) { Scheme = builder.Scheme == "ws" ? "http" : "https" }.Uri);
-                probe.Headers.Authorization = new("Bearer", token.AccessToken);
-                using var answer = await _http.SendAsync(probe, lifetime.Token);
-                status = answer.StatusCode;
-            }
-            if (status is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            // Mono gives no status on a refused handshake; the shared rule learns it over HTTP.
+            if (await CloudflareSocketClient.HandshakeStatusAsync(exception, builder.Uri, "Authorization", "Bearer " + token.AccessToken,
+                    _http, lifetime.Token) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {
                 throw new UnauthorizedAccessException("Sign in again.");
             }

@@ -48,7 +48,9 @@ public sealed class CloudflareSocketClient
             // The socket is disposed on any failure because the caller owns it only when
             // ConnectAsync returns it.
             socket.Dispose();
-            if (await HandshakeStatusAsync(options, exception, cancellationToken) is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
+            using var http = new HttpClient();
+            if (await HandshakeStatusAsync(exception, BuildSocketUri(options), "x-connector-token", options.ConnectorToken, http, cancellationToken)
+                is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden)
             {
                 throw new UnauthorizedAccessException("Sign in again to reconnect this PC.", exception);
             }
@@ -60,9 +62,11 @@ public sealed class CloudflareSocketClient
     /// <summary>
     /// net48 has no status on ClientWebSocket. A refused handshake's status travels on the inner
     /// WebException's response where the runtime gives one; Mono gives none, so the same request
-    /// is then asked once more over plain HTTP to learn it.
+    /// is then asked once more over plain HTTP, with the same credential header, to learn it. The
+    /// desktop app's v2 socket uses the same rule.
     /// </summary>
-    private async Task<HttpStatusCode?> HandshakeStatusAsync(ConnectorOptions options, Exception exception, CancellationToken cancellationToken)
+    public static async Task<HttpStatusCode?> HandshakeStatusAsync(Exception exception, Uri socketUri, string header, string value,
+        HttpClient http, CancellationToken cancellationToken)
     {
         for (var inner = exception; inner is not null; inner = inner.InnerException)
         {
@@ -79,11 +83,10 @@ public sealed class CloudflareSocketClient
 
         try
         {
-            var uri = new UriBuilder(BuildSocketUri(options)) { Scheme = new Uri(options.BaseUrl).Scheme is "https" or "wss" ? "https" : "http" }.Uri;
-            using var client = new HttpClient();
+            var uri = new UriBuilder(socketUri) { Scheme = socketUri.Scheme == "wss" ? "https" : "http" }.Uri;
             using var request = new HttpRequestMessage(HttpMethod.Get, uri);
-            request.Headers.TryAddWithoutValidation("x-connector-token", options.ConnectorToken);
-            using var response = await client.SendAsync(request, cancellationToken);
+            request.Headers.TryAddWithoutValidation(header, value);
+            using var response = await http.SendAsync(request, cancellationToken);
             return response.StatusCode;
         }
         catch (HttpRequestException)
