@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Runtime.CompilerServices;
-using System.Security.Cryptography;
 using Microsoft.Extensions.Logging;
 using RensaRia.Adapter.Abstractions;
 using RensaRia.Connector.Common;
@@ -900,7 +899,7 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
                     idElement.ValueKind != JsonValueKind.String ||
                     !Guid.TryParseExact(idElement.GetString(), "D", out Guid id) ||
                     id == Guid.Empty ||
-                    !values.TryAdd(id.ToString("D"), HashRecord(row)))
+                    !values.TryAdd(id.ToString("D"), RecordHash.Of(row)))
                 {
                     throw new InvalidDataException("Snapshot contains an invalid or duplicate record identity.");
                 }
@@ -929,54 +928,5 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
             string.Join('|', stamp.CompanySchemaVersion, stamp.ApiVersion, stamp.SchemaVersion),
             second,
             0L);
-    }
-
-    private static string HashRecord(JsonElement row)
-    {
-        using var stream = new MemoryStream();
-        // The writer must be disposed, which flushes it, before the stream is read. Otherwise
-        // buffered JSON would be missing from the hash.
-        using (var writer = new Utf8JsonWriter(stream))
-        {
-            WriteCanonical(writer, row);
-        }
-        // GetBuffer returns the whole underlying array, which can be longer than the data written.
-        // Only the first Length bytes are hashed. The result is 64 lowercase hex characters.
-        return Convert.ToHexString(SHA256.HashData(stream.GetBuffer().AsSpan(0, checked((int)stream.Length)))).ToLowerInvariant();
-    }
-
-    /// <summary>
-    /// Writes JSON in a canonical form so equal records hash the same regardless of the order their
-    /// properties arrived in.
-    /// </summary>
-    private static void WriteCanonical(Utf8JsonWriter writer, JsonElement value)
-    {
-        switch (value.ValueKind)
-        {
-            case JsonValueKind.Object:
-                writer.WriteStartObject();
-                // Property names are sorted ordinally at every depth. Array order is kept as is,
-                // so reordering array items changes the hash.
-                foreach (JsonProperty property in value.EnumerateObject().OrderBy(property => property.Name, StringComparer.Ordinal))
-                {
-                    writer.WritePropertyName(property.Name);
-                    WriteCanonical(writer, property.Value);
-                }
-                writer.WriteEndObject();
-                break;
-            case JsonValueKind.Array:
-                writer.WriteStartArray();
-                foreach (JsonElement item in value.EnumerateArray())
-                {
-                    WriteCanonical(writer, item);
-                }
-                writer.WriteEndArray();
-                break;
-            default:
-                // Scalars are copied through unchanged. Numbers keep their source text, so 1 and
-                // 1.0 hash differently.
-                value.WriteTo(writer);
-                break;
-        }
     }
 }

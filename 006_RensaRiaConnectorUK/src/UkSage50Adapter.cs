@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using RensaRia.Adapter.Abstractions;
@@ -322,7 +321,7 @@ public sealed class UkSage50Adapter : ISageRegionAdapter
                         request.CancellationToken.ThrowIfCancellationRequested();
                         var row = reader.Read();
                         var id = Convert.ToString(row[key], CultureInfo.InvariantCulture);
-                        if (values.Count >= 100_000 || string.IsNullOrWhiteSpace(id) || !values.TryAdd(id!, HashRecord(row)))
+                        if (values.Count >= 100_000 || string.IsNullOrWhiteSpace(id) || !values.TryAdd(id!, RecordHash.Of(JsonSerializer.SerializeToElement(row, ResultJson))))
                         {
                             throw new InvalidDataException("Snapshot contains an invalid, duplicate or oversized record identity.");
                         }
@@ -486,49 +485,6 @@ public sealed class UkSage50Adapter : ISageRegionAdapter
         return offset.TryGetInt32(out var parsed) && parsed is >= 0 and <= 1_000_000
             ? parsed
             : throw new ArgumentException("offset must be an integer between 0 and 1000000.");
-    }
-
-    private static string HashRecord(Dictionary<string, object?> row)
-    {
-        var element = JsonSerializer.SerializeToElement(row, ResultJson);
-        using var stream = new MemoryStream();
-        using (var writer = new Utf8JsonWriter(stream))
-        {
-            WriteCanonical(writer, element);
-        }
-
-        return Convert.ToHexString(SHA256.HashData(stream.GetBuffer().AsSpan(0, checked((int)stream.Length)))).ToLowerInvariant();
-    }
-
-    /// <summary>
-    /// Writes JSON with property names sorted ordinally at every depth, so equal records hash the
-    /// same whatever order their properties arrived in.
-    /// </summary>
-    private static void WriteCanonical(Utf8JsonWriter writer, JsonElement value)
-    {
-        switch (value.ValueKind)
-        {
-            case JsonValueKind.Object:
-                writer.WriteStartObject();
-                foreach (var property in value.EnumerateObject().OrderBy(property => property.Name, StringComparer.Ordinal))
-                {
-                    writer.WritePropertyName(property.Name);
-                    WriteCanonical(writer, property.Value);
-                }
-                writer.WriteEndObject();
-                break;
-            case JsonValueKind.Array:
-                writer.WriteStartArray();
-                foreach (var item in value.EnumerateArray())
-                {
-                    WriteCanonical(writer, item);
-                }
-                writer.WriteEndArray();
-                break;
-            default:
-                value.WriteTo(writer);
-                break;
-        }
     }
 
     private static ExecutionResult Success(object payload) =>
