@@ -78,8 +78,22 @@ public sealed class UkSage50Adapter : ISageRegionAdapter
             ExecutionResult result = command.Operation switch
             {
                 "company.get" => Success(Use(GetCompany)),
-                "customers.list" => ListCustomers(command.Payload, cancellationToken),
-                "items.list" => ListItems(command.Payload, cancellationToken),
+                "customers.list" => ListRows(UkResource.Customers, "customers", row => new
+                {
+                    code = row["accountRef"],
+                    name = row["name"],
+                    email = row["eMail"],
+                    phone = row["telephone"],
+                    balance = row["balance"]
+                }, command.Payload, cancellationToken),
+                "items.list" => ListRows(UkResource.Items, "items", row => new
+                {
+                    sku = row["stockCode"],
+                    description = row["description"],
+                    salesPrice = row["salesPrice"],
+                    quantityInStock = row["qtyInStock"],
+                    unitOfSale = row["unitOfSale"]
+                }, command.Payload, cancellationToken),
                 "info.get" => Success(Use(GetInfo)),
                 "uk.list" => Success(List(ReadResourceCommand(command.Payload), cancellationToken)),
                 "uk.get" => Success(Get(ReadResourceCommand(command.Payload), cancellationToken)),
@@ -110,38 +124,15 @@ public sealed class UkSage50Adapter : ISageRegionAdapter
         }
     }
 
-    private ExecutionResult ListCustomers(JsonElement? payload, CancellationToken cancellationToken)
+    /// <summary>
+    /// The shared lists answer {name: [row, ...]}, each row projected to the list's own fields.
+    /// </summary>
+    private ExecutionResult ListRows(UkResource resource, string name, Func<Dictionary<string, object?>, object> project,
+        JsonElement? payload, CancellationToken cancellationToken)
     {
         var rows = Use(workspace =>
-            ReadPage(workspace, Definition(UkResource.Customers), ReadOffset(payload), ReadLimit(payload), cancellationToken).Data);
-        return Success(new
-        {
-            customers = rows.Select(row => new
-            {
-                code = row["accountRef"],
-                name = row["name"],
-                email = row["eMail"],
-                phone = row["telephone"],
-                balance = row["balance"]
-            }).ToList()
-        });
-    }
-
-    private ExecutionResult ListItems(JsonElement? payload, CancellationToken cancellationToken)
-    {
-        var rows = Use(workspace =>
-            ReadPage(workspace, Definition(UkResource.Items), ReadOffset(payload), ReadLimit(payload), cancellationToken).Data);
-        return Success(new
-        {
-            items = rows.Select(row => new
-            {
-                sku = row["stockCode"],
-                description = row["description"],
-                salesPrice = row["salesPrice"],
-                quantityInStock = row["qtyInStock"],
-                unitOfSale = row["unitOfSale"]
-            }).ToList()
-        });
+            ReadPage(workspace, Definition(resource), ReadOffset(payload), ReadLimit(payload), cancellationToken).Data);
+        return Success(new Dictionary<string, object> { [name] = rows.Select(project).ToList() });
     }
 
     private static NeutralCompany GetCompany(object workspace)
