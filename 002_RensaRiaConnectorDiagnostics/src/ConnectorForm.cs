@@ -396,8 +396,7 @@ internal sealed class ConnectorForm : Form
 
     private void OpenBrowser(string url)
     {
-        // Mono cannot open an address through the shell; off Windows the desktop's opener is run.
-        try { Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false } : new ProcessStartInfo(url) { UseShellExecute = true }); }
+        try { DesktopEndpoints.OpenBrowser(url); }
         catch (Exception)
         {
             _message.Text = "Could not open your browser. Set a default browser in Windows Settings, then try again.";

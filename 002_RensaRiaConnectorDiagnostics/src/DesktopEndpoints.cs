@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -30,6 +31,14 @@ internal static class DesktopEndpoints
     public static string IdentityId(string subject) => Convert.ToHexString(
         SHA256.HashData(Encoding.UTF8.GetBytes($"{Issuer}\n{subject}\n{Api}")))
         .ToLowerInvariant();
+
+    /// <summary>
+    /// Opens an address in the desktop browser. Mono cannot open one through the shell, so off
+    /// Windows the desktop's opener is run.
+    /// </summary>
+    public static void OpenBrowser(string url) => Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+        ? new ProcessStartInfo("xdg-open", $"\"{url}\"") { UseShellExecute = false }
+        : new ProcessStartInfo(url) { UseShellExecute = true });
 
     /// <summary>
     /// A redirect is returned rather than followed, so EnsureSuccessStatusCode treats it as a

@@ -48,9 +48,7 @@ internal static class NativeSignIn
             ["code_challenge_method"] = "S256",
             ["prompt"] = "select_account",
         }).ReadAsStringAsync(cancellationToken);
-        var authorize = $"{DesktopEndpoints.Issuer}/protocol/openid-connect/auth?{query}";
-        // Mono cannot open an address through the shell; off Windows the desktop's opener is run.
-        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix ? new ProcessStartInfo("xdg-open", $"\"{authorize}\"") { UseShellExecute = false } : new ProcessStartInfo(authorize) { UseShellExecute = true });
+        DesktopEndpoints.OpenBrowser($"{DesktopEndpoints.Issuer}/protocol/openid-connect/auth?{query}");
 
         // The browser is opened first. ReceiveCode keeps accepting connections until one carries
         // the matching state.
