@@ -110,6 +110,31 @@ public static class CloudV2
 {
     private const int HeartbeatMs = 20000;
 
+    /// <summary>
+    /// Each whole text message a socket receives, until it closes; both socket parts read with it.
+    /// </summary>
+    public static async IAsyncEnumerable<string> ReceiveTextAsync(WebSocket socket,
+        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        var buffer = new byte[16 * 1024];
+        using var message = new MemoryStream();
+        while (socket.State == WebSocketState.Open)
+        {
+            var result = await socket.ReceiveAsync(buffer, cancellationToken);
+            if (result.MessageType == WebSocketMessageType.Close)
+            {
+                yield break;
+            }
+
+            message.Write(buffer, 0, result.Count);
+            if (result.EndOfMessage)
+            {
+                yield return Encoding.UTF8.GetString(message.ToArray());
+                message.SetLength(0);
+            }
+        }
+    }
+
     public static void MapCloudV2(this WebApplication app)
     {
         var gate = new object();
@@ -513,26 +538,10 @@ public static class CloudV2
             }
 
             var pump = peer.PumpAsync(closed.Token);
-            var buffer = new byte[16 * 1024];
-            using var message = new MemoryStream();
             try
             {
-                while (socket.State == WebSocketState.Open)
+                await foreach (var text in ReceiveTextAsync(socket, closed.Token))
                 {
-                    var result = await socket.ReceiveAsync(buffer, closed.Token);
-                    if (result.MessageType == WebSocketMessageType.Close)
-                    {
-                        break;
-                    }
-
-                    message.Write(buffer, 0, result.Count);
-                    if (!result.EndOfMessage)
-                    {
-                        continue;
-                    }
-
-                    var text = Encoding.UTF8.GetString(message.ToArray());
-                    message.SetLength(0);
                     lock (gate)
                     {
                         var replies = Receive(installation, text, out var hello);

@@ -128,26 +128,11 @@ app.Map("/internal/accounts/{accountId}/connections/{connectionId}/socket", asyn
     }
 
     Task? outbox = null;
-    var buffer = new byte[64 * 1024];
-    using var message = new MemoryStream();
     try
     {
-        while (socket.State == WebSocketState.Open)
+        await foreach (var text in CloudV2.ReceiveTextAsync(socket, closed.Token))
         {
-            var result = await socket.ReceiveAsync(buffer, closed.Token);
-            if (result.MessageType == WebSocketMessageType.Close)
-            {
-                break;
-            }
-
-            message.Write(buffer, 0, result.Count);
-            if (!result.EndOfMessage)
-            {
-                continue;
-            }
-
-            var frame = JsonDocument.Parse(Encoding.UTF8.GetString(message.ToArray())).RootElement.Clone();
-            message.SetLength(0);
+            var frame = JsonDocument.Parse(text).RootElement.Clone();
             lock (c.Frames)
             {
                 c.Frames.Add(frame);
