@@ -15,15 +15,18 @@ public sealed class UsBridgeTests : IDisposable
 {
     private const string App = "rensaria-connector";
     private const string Harbor = "2b9e4c61-0d7a-4f3e-8c52-91a6e3f0d417";
-    private static readonly string Output = Path.GetDirectoryName(new Uri(typeof(UsBridgeTests).Assembly.CodeBase).LocalPath)!;
+    internal static readonly string Output = Path.GetDirectoryName(new Uri(typeof(UsBridgeTests).Assembly.CodeBase).LocalPath)!;
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rensaria-us-" + Guid.NewGuid().ToString("N"));
 
-    public UsBridgeTests()
+    public UsBridgeTests() => CopyStandIn(_root);
+
+    /// <summary>Copies the built stand-in SDK and its sample company into root.</summary>
+    internal static void CopyStandIn(string root)
     {
         var source = Path.Combine(Output, "Sage50UsApi");
         foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(_root, file.Substring(source.Length + 1));
+            var target = Path.Combine(root, file.Substring(source.Length + 1));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target);
         }

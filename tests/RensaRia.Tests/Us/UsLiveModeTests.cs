@@ -14,19 +14,9 @@ namespace RensaRia.Tests.Us;
 /// </summary>
 public sealed class UsLiveModeTests : IDisposable
 {
-    private static readonly string Output = Path.GetDirectoryName(new Uri(typeof(UsLiveModeTests).Assembly.CodeBase).LocalPath)!;
     private readonly string _root = Path.Combine(Path.GetTempPath(), "rensaria-us-live-" + Guid.NewGuid().ToString("N"));
 
-    public UsLiveModeTests()
-    {
-        var source = Path.Combine(Output, "Sage50UsApi");
-        foreach (var file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-        {
-            var target = Path.Combine(_root, file.Substring(source.Length + 1));
-            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-            File.Copy(file, target);
-        }
-    }
+    public UsLiveModeTests() => UsBridgeTests.CopyStandIn(_root);
 
     public void Dispose() => Directory.Delete(_root, true);
 
@@ -45,7 +35,7 @@ public sealed class UsLiveModeTests : IDisposable
             ConnectorType = "sage50-us", Region = "us", SageApplicationId = "rensaria-connector",
             Sage50UsCompanyPath = Path.Combine(_root, "Company", "Sample"), Sage50UsApiDirectory = Path.Combine(_root, "API")
         };
-        var adapter = new UsSage50Adapter(new BridgeSessions(options, Path.Combine(Output, "Connector.US.Bridge.exe")), NullLogger<UsSage50Adapter>.Instance);
+        var adapter = new UsSage50Adapter(new BridgeSessions(options, Path.Combine(UsBridgeTests.Output, "Connector.US.Bridge.exe")), NullLogger<UsSage50Adapter>.Instance);
         JsonElement Run(string operation, string payload = "null")
         {
             var result = adapter.ExecuteAsync(new CommandRequestEnvelope("command.request", ConnectorProtocolConstants.SchemaVersion, "m1", "c1",
