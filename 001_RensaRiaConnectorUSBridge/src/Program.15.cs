@@ -97,14 +97,14 @@ namespace RensaRia.Connector.US.Bridge
         }
 
         /// <summary>
-        /// Returns null only when the reference has no GUID. Otherwise it tries the GUID map, then
+        /// Returns null only when the reference has no GUID or the empty GUID. Otherwise it tries the GUID map, then
         /// an SDK load, and finally returns the GUID itself with a diagnostic entry, so the caller
         /// always gets a value.
         /// </summary>
         private static string ResolveCustomerId(object company, object customerReference, IReadOnlyDictionary<string, string> customerIdsByGuid, ICollection<object> diagnostics)
         {
             var guid = ReadReferenceGuid(customerReference);
-            if (string.IsNullOrWhiteSpace(guid))
+            if (string.IsNullOrWhiteSpace(guid) || string.Equals(guid, "00000000-0000-0000-0000-000000000000", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }

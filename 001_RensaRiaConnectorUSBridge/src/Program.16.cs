@@ -66,7 +66,10 @@ namespace RensaRia.Connector.US.Bridge
                 // The serializer produces only these numeric types, so JSON strings such as "5"
                 // are refused rather than parsed.
                 if(!(value is int) && !(value is long) && !(value is decimal) && !(value is double)) throw InvalidResource("A number is required.");
-                var number=Convert.ToDecimal(value,System.Globalization.CultureInfo.InvariantCulture);
+                decimal number;
+                // A double beyond the decimal range is the same range error.
+                try{number=Convert.ToDecimal(value,System.Globalization.CultureInfo.InvariantCulture);}
+                catch(OverflowException){throw InvalidResource("Number is outside the SDK range.");}
                 // Integer targets reject fractions, so 2.5 fails for int while 2.0 converts to 2.
                 if(target!=typeof(decimal) && target!=typeof(double) && target!=typeof(float) && decimal.Truncate(number)!=number) throw InvalidResource("An integer is required.");
                 // Values that do not fit the target, such as 300 into byte, surface as a range
