@@ -49,13 +49,14 @@ internal sealed class AppConnectionsPage : ConnectorPage
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
                 using var response = await client.SendAsync(request, Lifetime.Token);
                 response.EnsureSuccessStatusCode();
+                // This is reached only after the server accepted the revoke, so a failed revoke
+                // leaves the local entry in place; a page closed meanwhile still drops it.
+                settings.Connections.RemoveAll(item => item.ConnectionId == connection.ConnectionId);
+                var saved = save();
                 // The page may have closed during the awaits, so nothing after them touches
                 // controls once it is disposed.
                 if (IsDisposed) return;
-                // This is reached only after the server accepted the revoke, so a failed revoke
-                // leaves the local entry in place.
-                settings.Connections.RemoveAll(item => item.ConnectionId == connection.ConnectionId);
-                if (!save()) _error.Text = "Disconnected online, but local settings could not be saved. Check disk space and restart the connector.";
+                if (!saved) _error.Text = "Disconnected online, but local settings could not be saved. Check disk space and restart the connector.";
             }
             catch (Exception)
             {

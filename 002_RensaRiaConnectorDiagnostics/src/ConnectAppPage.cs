@@ -78,13 +78,16 @@ internal sealed class ConnectAppPage : ConnectorPage
                     // the second, with a preview kept, claims.
                     if (_preview is null)
                     {
-                        _preview = await NativePairing.InspectAsync(code, Lifetime.Token);
+                        var preview = await NativePairing.InspectAsync(code, Lifetime.Token);
                         // The page can be closed while awaiting; touching its controls after that
                         // is skipped.
                         if (IsDisposed) return;
-                        _details.Text = _preview.ProjectName + "\nAllow this app to "
-                            + DescribeAccess(_preview.Operations) + " in "
+                        _details.Text = preview.ProjectName + "\nAllow this app to "
+                            + DescribeAccess(preview.Operations) + " in "
                             + company.DisplayName + "?";
+                        // Kept only once its access is shown, so the next click claims what the
+                        // user saw.
+                        _preview = preview;
                         _connect.Text = "&Connect";
                         return;
                     }
@@ -113,13 +116,14 @@ internal sealed class ConnectAppPage : ConnectorPage
                         throw new InvalidOperationException(
                             "This code expired or was already used. Get a new code from the app.");
                     response.EnsureSuccessStatusCode();
-                    _preview = await response.Content.ReadFromJsonAsync<SetupPreviewDto>(
+                    var preview = await response.Content.ReadFromJsonAsync<SetupPreviewDto>(
                         DurableProtocol.Json, Lifetime.Token)
                         ?? throw new InvalidDataException();
                     if (IsDisposed) return;
-                    _details.Text = _preview.ProjectName + "\nAllow this app to "
-                        + DescribeAccess(_preview.Operations) + " in "
+                    _details.Text = preview.ProjectName + "\nAllow this app to "
+                        + DescribeAccess(preview.Operations) + " in "
                         + company.DisplayName + "?";
+                    _preview = preview;
                     _connect.Text = "&Connect";
                     return;
                 }
@@ -196,7 +200,7 @@ internal sealed class ConnectAppPage : ConnectorPage
                 or DurableOperation.UsUpdate => "update records",
             DurableOperation.UkDelete
                 or DurableOperation.UsDelete => "delete records",
-            _ => throw new InvalidDataException("This app requires a newer Boost Sage version."),
+            _ => throw new InvalidOperationException("This app requires a newer Boost Sage version."),
         }).Distinct(StringComparer.Ordinal));
     public SavedAppConnection? Connection { get; private set; }
     public NativePairingResultDto? Pairing { get; private set; }
