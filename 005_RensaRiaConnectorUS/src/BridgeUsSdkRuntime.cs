@@ -213,12 +213,14 @@ internal sealed class BridgeUsSdkRuntime : IUsSdkRuntime
             CancellationToken cancellationToken)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Only the generic create, update and delete operations count as writes here. For
-            // these, a missing or unclear answer becomes OutcomeUnknown, because the company file
-            // may already have changed.
+            // The generic create, update and delete operations and the customer and invoice
+            // creates count as writes here. For these, a missing or unclear answer becomes
+            // OutcomeUnknown, because the company file may already have changed.
             var mutation = command.Operation is UsBridgeOperation.UsCreate
                 or UsBridgeOperation.UsUpdate
-                or UsBridgeOperation.UsDelete;
+                or UsBridgeOperation.UsDelete
+                or UsBridgeOperation.CustomerCreate
+                or UsBridgeOperation.InvoiceCreate;
             var requestJson = CreateBridgeRequestJson(_options, command);
             using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
             // One limit covers the whole exchange: start, write, read and exit. The linked source
@@ -331,10 +333,10 @@ internal sealed class BridgeUsSdkRuntime : IUsSdkRuntime
                 {
                     var code = ReadString(root, "error", "code");
                     var message = ReadString(root, "error", "message") ?? "Sage 50 US bridge operation failed.";
-                    // A null code, or a code that does not parse as a UsFailureCode, gives no sign
-                    // of whether the write happened. So it is reported as OutcomeUnknown instead
-                    // of being mapped.
-                    if (mutation && !Enum.TryParse<UsFailureCode>(code, out _))
+                    // A null code, or a code that neither parses as a UsFailureCode nor is mapped,
+                    // gives no sign of whether the write happened. So it is reported as
+                    // OutcomeUnknown instead of being mapped.
+                    if (mutation && !Enum.TryParse<UsFailureCode>(code, out _) && MapBridgeError(code) == UsFailureCode.MissingSdkRuntime)
                     {
                         throw new UsConnectorException(
                             UsFailureCode.OutcomeUnknown,

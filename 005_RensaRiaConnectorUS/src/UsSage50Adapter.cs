@@ -364,9 +364,9 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
             return null;
         }
 
-        // Only a positive whole number becomes a limit. Zero, negatives and fractional numbers
-        // mean no limit at all.
-        return limit.TryGetInt32(out int parsed) && parsed > 0 ? parsed : null;
+        // Only a positive whole number becomes a limit. Zero, negatives, fractional numbers and
+        // values that are not numbers mean no limit at all.
+        return limit.ValueKind == JsonValueKind.Number && limit.TryGetInt32(out int parsed) && parsed > 0 ? parsed : null;
     }
 
     /// <summary>
