@@ -388,9 +388,9 @@ namespace RensaRia.Connector.US.Bridge
         {
             // Called only for its SDK version check.
             PublicApi(company);
-            // Operation carries a three-character prefix such as "NS_". The rest must name a
+            // Operation carries the prefix "us.". The rest must name a
             // ResourceAction, matched ignoring case, or Enum.Parse throws.
-            var action = (ResourceAction)Enum.Parse(typeof(ResourceAction), request.Operation.Substring("NS_".Length), true);
+            var action = (ResourceAction)Enum.Parse(typeof(ResourceAction), request.Operation.Substring("us.".Length), true);
             var command = ReadResourceRequest(request, action);
             var definition = ResourceManifest.Resources.SingleOrDefault(resource => resource.Resource == command.Resource)
                 ?? throw InvalidResource("Unknown resource.");
@@ -559,21 +559,21 @@ namespace RensaRia.Connector.US.Bridge
             InvokeApi(records, "Load");
             // Taking one record past the limit detects an oversized resource without materialising
             // every record.
-            var loaded = ((IEnumerable)records).Cast<object>().Take(100001).ToArray();
-            if (loaded.Length > 100000)
+            var loaded = ((IEnumerable)records).Cast<object>().Take(UsSnapshotLimits.MaximumRecords + 1).ToArray();
+            if (loaded.Length > UsSnapshotLimits.MaximumRecords)
             {
                 throw InvalidResource("Resource exceeds the snapshot record limit.");
             }
             var projected = new List<object>(loaded.Length);
             // The byte count starts with an allowance of 64. Each record adds its UTF-8 JSON
-            // length plus one for a separator, and the total is checked against 33554432 bytes,
-            // which is 32 × 1024 × 1024.
+            // length plus one for a separator, and the total is checked against
+            // UsSnapshotLimits.MaximumJsonBytes (32 MiB).
             var bytes = 64;
             foreach (var value in loaded)
             {
                 var record = ProjectResource(value, 0);
                 bytes += Encoding.UTF8.GetByteCount(Serializer.Serialize(record)) + 1;
-                if (bytes > 33554432)
+                if (bytes > UsSnapshotLimits.MaximumJsonBytes)
                 {
                     throw InvalidResource("Sage snapshot exceeds the 32 MiB limit.");
                 }
