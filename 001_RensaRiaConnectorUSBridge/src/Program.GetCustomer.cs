@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Dynamic;
 using System.Web.Script.Serialization;
 
 namespace RensaRia.Connector.US.Bridge

@@ -1,9 +1,4 @@
 using System.Collections.Generic;
-using System.Dynamic;
-using System.IO.Compression;
-using System.Runtime.Serialization.Json;
-using System.Security;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 namespace RensaRia.Connector.US.Bridge

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Dynamic;
 using System.Web.Script.Serialization;
 
 namespace RensaRia.Connector.US.Bridge

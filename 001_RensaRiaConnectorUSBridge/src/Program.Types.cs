@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 
 namespace RensaRia.Connector.US.Bridge
