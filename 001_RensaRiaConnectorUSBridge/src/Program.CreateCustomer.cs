@@ -49,14 +49,12 @@ namespace RensaRia.Connector.US.Bridge
 
             // Values are read back after the save so the response carries what the record actually
             // holds, falling back to the request values when a read returns null.
-            object canonicalAccount = ReadString(customer, "ID") ?? accountRef;
-            object canonicalCompanyName = ReadString(customer, "Name") ?? name;
             return new
             {
                 objectName = "Customer",
-                accountRef = canonicalAccount,
+                accountRef = ReadString(customer, "ID") ?? accountRef,
                 customerNumber = (object)ReadString(customer, "AccountNumber"),
-                name = canonicalCompanyName,
+                name = ReadString(customer, "Name") ?? name,
                 telephone = (object)ReadFirstPhoneNumber(customer),
                 email = (object)(ReadString(customer, "Email") ?? ReadPayloadString(request, "email")),
                 address = (object)ReadAddress(customer, "BillToContact"),

@@ -35,7 +35,7 @@ namespace RensaRia.Connector.US.Bridge
 
             var totalCount = 0;
             // Invoices pass 2 to DiscoverObject where every other resource passes 4.
-            var readCount = string.Equals(resource, "invoices", StringComparison.OrdinalIgnoreCase) ? 2 : 4;
+            var depth = string.Equals(resource, "invoices", StringComparison.OrdinalIgnoreCase) ? 2 : 4;
 
             if (loaded)
             {
@@ -45,7 +45,7 @@ namespace RensaRia.Connector.US.Bridge
                     // Enumeration goes on past the limit so that totalCount stays the full count.
                     if (!limit.HasValue || objects.Count < limit.Value)
                     {
-                        objects.Add(DiscoverObject(item, index, readCount, true));
+                        objects.Add(DiscoverObject(item, index, depth, true));
                     }
 
                     totalCount++;

@@ -11,7 +11,7 @@ namespace RensaRia.Connector.US.Bridge
         {
             var accountRef = ReadPayloadString(request, "accountRef");
             var stockCode = ReadPayloadString(request, "stockCode");
-            var outputItems = new List<string>();
+            var assignments = new List<string>();
 
             dynamic customer = FindById(company.Factories.CustomerFactory.List(), accountRef);
             // A blank stockCode skips the lookup, so no sales line is added and salesLinesAdded
@@ -29,7 +29,7 @@ namespace RensaRia.Connector.US.Bridge
                     accountRef,
                     stockCode,
                     createCalled = false,
-                    assignments = outputItems
+                    assignments
                 };
             }
 
@@ -41,19 +41,19 @@ namespace RensaRia.Connector.US.Bridge
             var shipToContact = ReadProperty(customer, "ShipToContact");
             var billToContact = ReadProperty(customer, "BillToContact");
 
-            outputItems.Add(TrySetWithResult(invoiceObject, "CustomerReference", customerKey));
-            outputItems.Add(TrySetWithResult(invoiceObject, "ShipToContact", shipToContact));
-            outputItems.Add(TrySetWithResult(invoiceObject, "Date", DateTime.Today));
-            outputItems.Add(TrySetWithResult(invoiceObject, "CustomerPurchaseOrderNumber", ReadPayloadString(request, "reference")));
+            assignments.Add(TrySetWithResult(invoiceObject, "CustomerReference", customerKey));
+            assignments.Add(TrySetWithResult(invoiceObject, "ShipToContact", shipToContact));
+            assignments.Add(TrySetWithResult(invoiceObject, "Date", DateTime.Today));
+            assignments.Add(TrySetWithResult(invoiceObject, "CustomerPurchaseOrderNumber", ReadPayloadString(request, "reference")));
 
             if (inventoryItem != null)
             {
                 // The line is added only when the stock item was found, using fixed test values:
                 // quantity 1 at 20 gives a line worth 20.
                 var salesInvoiceLine = invoiceObject.AddSalesLine();
-                outputItems.Add(TrySetWithResult(salesInvoiceLine, "InventoryItemReference", ReadProperty(inventoryItem, "Key")));
-                outputItems.Add(TrySetWithResult(salesInvoiceLine, "Quantity", 1m));
-                outputItems.Add(TrySetWithResult(salesInvoiceLine, "UnitPrice", 20m));
+                assignments.Add(TrySetWithResult(salesInvoiceLine, "InventoryItemReference", ReadProperty(inventoryItem, "Key")));
+                assignments.Add(TrySetWithResult(salesInvoiceLine, "Quantity", 1m));
+                assignments.Add(TrySetWithResult(salesInvoiceLine, "UnitPrice", 20m));
             }
 
             string validateError;
@@ -85,7 +85,7 @@ namespace RensaRia.Connector.US.Bridge
                 shipToContactAfter = DiscoverObject(ReadProperty(invoiceObject, "ShipToContact"), 0, 1, includeMethods: false),
                 salesLinesAdded = inventoryItem == null ? 0 : 1,
                 validateError,
-                assignments = outputItems
+                assignments
             };
         }
     }

@@ -41,36 +41,24 @@ namespace RensaRia.Connector.US.Bridge
                     decimal? amount = ReadDecimal(invoice, "Amount")
                         ?? ReadDecimal(invoice, "Total")
                         ?? ReadDecimal(invoice, "AmountDue");
-                    dynamic cust = ReadProperty(invoice, "CustomerReference");
-                    object customerId = ResolveCustomerId(company, cust, customerIdMap, errors);
-                    object id = ReadReference(invoice);
-                    string type = "SalesInvoice";
-                    object date = ReadDate(invoice, "Date");
-                    object dueDate = ReadDate(invoice, "DateDue");
-                    // Only an explicit false gives unposted, so a missing value counts as posted.
-                    string status = ReadBool(invoice, "IsPosted") == false ? "unposted" : "posted";
-                    object externalRef = ReadString(invoice, "CustomerNote");
-                    if (externalRef == null)
-                    {
-                        externalRef = ReadString(invoice, "InternalNote");
-                    }
-                    object reference = ReadString(invoice, "CustomerPurchaseOrderNumber");
-                    // For example, 110 with tax 10 gives 100. Missing tax leaves the amount
-                    // unchanged.
-                    decimal? subtotal = amount.HasValue && tax.HasValue ? amount.Value - tax.Value : amount;
+                    dynamic customerReference = ReadProperty(invoice, "CustomerReference");
+                    object customerId = ResolveCustomerId(company, customerReference, customerIdMap, errors);
 
                     invoices.Add(new
                     {
-                        TransactionNumber = id,
-                        Type = type,
-                        Date = date,
-                        DueDate = dueDate,
-                        Status = status,
+                        TransactionNumber = ReadReference(invoice),
+                        Type = "SalesInvoice",
+                        Date = ReadDate(invoice, "Date"),
+                        DueDate = ReadDate(invoice, "DateDue"),
+                        // Only an explicit false gives unposted, so a missing value counts as posted.
+                        Status = ReadBool(invoice, "IsPosted") == false ? "unposted" : "posted",
                         AccountRef = customerId,
                         NominalCode = (string)null,
-                        Details = externalRef,
-                        Reference = reference,
-                        NetAmount = subtotal,
+                        Details = ReadString(invoice, "CustomerNote") ?? ReadString(invoice, "InternalNote"),
+                        Reference = ReadString(invoice, "CustomerPurchaseOrderNumber"),
+                        // For example, 110 with tax 10 gives 100. Missing tax leaves the amount
+                        // unchanged.
+                        NetAmount = amount.HasValue && tax.HasValue ? amount.Value - tax.Value : amount,
                         TaxAmount = tax
                     });
                 }

@@ -7,35 +7,28 @@ namespace RensaRia.Connector.US.Bridge
         /// </summary>
         private static System.Collections.Generic.List<object> ListItems(object company, int? limit)
         {
-            dynamic factory = ((dynamic)company).Factories.InventoryItemFactory.List();
-            factory.Load();
+            dynamic items = ((dynamic)company).Factories.InventoryItemFactory.List();
+            items.Load();
             var list = new System.Collections.Generic.List<object>();
-            foreach (var id in Enumerate(factory))
+            foreach (var item in Enumerate(items))
             {
                 // Checked before reading each item, so a limit of 0 returns an empty list, 5 stops
                 // after five entries, and null reads every item.
                 if (limit.HasValue && list.Count >= limit.Value)
                     break;
-                var sku = ReadString(id, "ID");
-                var name = ReadString(id, "Description");
-                var category = ReadString(id, "Category");
-                var unit = ReadString(id, "StockingUnitOfMeasure");
-                var basePrice = ReadFirstPrice(id);
-                var onHand = ReadQuantityOnHand(id);
-                var salesTaxType = ReadShort(id, "SalesTaxType");
 
                 // NominalCode and CostPrice are always null here.
                 list.Add(new
                 {
-                    StockCode = sku,
-                    Description = name,
-                    Category = category,
+                    StockCode = ReadString(item, "ID"),
+                    Description = ReadString(item, "Description"),
+                    Category = ReadString(item, "Category"),
                     NominalCode = (string)null,
-                    UnitOfSale = unit,
-                    SalesPrice = basePrice,
+                    UnitOfSale = ReadString(item, "StockingUnitOfMeasure"),
+                    SalesPrice = ReadFirstPrice(item),
                     CostPrice = (decimal?)null,
-                    QuantityInStock = onHand,
-                    TaxCode = salesTaxType,
+                    QuantityInStock = ReadQuantityOnHand(item),
+                    TaxCode = ReadShort(item, "SalesTaxType"),
                 });
             }
             return list;

@@ -257,10 +257,9 @@ namespace RensaRia.Connector.US.Bridge
             {
                 // Line IDs are 1-based positions ("1", "2", ...) in enumeration order, not
                 // identifiers from the invoice.
-                string id = (lines.Count + 1).ToString();
                 lines.Add(new
                 {
-                    lineId = id,
+                    lineId = (lines.Count + 1).ToString(),
                     stockCode = ResolveInventoryItemId(company, ReadProperty(line, "InventoryItemReference"), itemIdsByGuid, diagnostics),
                     accountRef = ReadReferenceId(ReadProperty(line, "AccountReference")),
                     description = ReadString(line, "Description"),
