@@ -168,7 +168,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
     private async Task RunSocket(NativeTokensDto token)
     {
         using var socket = new ClientWebSocket();
-        socket.Options.AddSubProtocol("rensaria.v2+json");
+        socket.Options.AddSubProtocol(DurableProtocol.Subprotocol);
         socket.Options.SetRequestHeader("Authorization", "Bearer " + token.AccessToken);
         var builder = new UriBuilder(new Uri(new Uri(_options.Login.BaseUrl), Path("socket")))
         {
@@ -253,7 +253,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
 
             // Only text frames are accepted. The 1 MiB limit covers all fragments of one message
             // and is checked before writing.
-            if (value.MessageType != WebSocketMessageType.Text || message.Length + value.Count > 1024 * 1024)
+            if (value.MessageType != WebSocketMessageType.Text || message.Length + value.Count > DurableProtocol.MaxMessageBytes)
             {
                 throw new JsonException("Invalid connector message.");
             }
@@ -325,7 +325,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         {
             var serialized = DurableProtocol.Serialize(message);
             size += Encoding.UTF8.GetByteCount(serialized);
-            if (size > 1024 * 1024 - 512)
+            if (size > DurableProtocol.MaxMessageBytes - 512)
             {
                 break;
             }
@@ -353,7 +353,7 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
         var chunk = new byte[16 * 1024];
         for (int read; (read = await body.ReadAsync(chunk, _stop.Token)) != 0;)
         {
-            if (buffer.Length + read > 1024 * 1024)
+            if (buffer.Length + read > DurableProtocol.MaxMessageBytes)
             {
                 throw new JsonException("Response too large.");
             }
