@@ -41,8 +41,8 @@ internal sealed class AppConnectionsPage : ConnectorPage
             SetBusy(true); add.Enabled = _connections.Enabled = false; _error.Text = "";
             try
             {
-                using var token = new NativeTokenProvider(login);
-                var tokens = await token.GetAsync(Lifetime.Token);
+                using var tokenProvider = new NativeTokenProvider(login);
+                var tokens = await tokenProvider.GetAsync(Lifetime.Token);
                 using var client = DesktopEndpoints.CreateHttpClient();
                 // The trailing slash is trimmed so the path joins with a single slash.
                 using var request = new HttpRequestMessage(HttpMethod.Post, $"{login.BaseUrl.TrimEnd('/')}/connector/v2/{login.InstallationId ?? settings.InstallationId}/connections/{connection.ConnectionId}/revoke");

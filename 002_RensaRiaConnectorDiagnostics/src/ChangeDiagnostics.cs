@@ -28,12 +28,12 @@ internal sealed class ChangeJournal
     {
         _directory = directory;
         if (!Directory.Exists(directory)) return;
-        foreach (var id in Directory.GetFiles(directory, "*.bin"))
+        foreach (var file in Directory.GetFiles(directory, "*.bin"))
         {
             // Any unreadable file stops construction, and two files for the same connection and
             // resource make Add throw.
-            var semantic=new ProtectedFileStore(id).Read<ChangeJournalStateDto>()??throw new InvalidDataException("Unreadable change journal.");
-            _states.Add(Key(semantic.ConnectionId,semantic.Resource), semantic);
+            var state=new ProtectedFileStore(file).Read<ChangeJournalStateDto>()??throw new InvalidDataException("Unreadable change journal.");
+            _states.Add(Key(state.ConnectionId,state.Resource), state);
         }
     }
 

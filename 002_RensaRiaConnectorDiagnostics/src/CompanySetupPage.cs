@@ -26,7 +26,7 @@ internal sealed class CompanySetupPage : ConnectorPage
     readonly TextBox _username = NativeControls.Text();
     readonly TextBox _password = NativeControls.Text(password: true);
     readonly Label _message = NativeLayout.Message();
-    readonly Button _connect = NativeLayout.Button("&Save");
+    readonly Button _save = NativeLayout.Button("&Save");
     readonly Button _browse = NativeLayout.Secondary("Browse...", 120);
     readonly LinkLabel _advanced = new() { AutoSize = true, Text = "Advanced settings" };
     readonly TableLayoutPanel _advancedOptions = NativeLayout.Stack();
@@ -98,11 +98,11 @@ internal sealed class CompanySetupPage : ConnectorPage
         _message.TextChanged += delegate { _message.Visible = _message.Text.Length > 0; };
         NativeLayout.Add(page, _message);
         NativeLayout.Add(page, _progress);
-        NativeLayout.Primary(_connect);
-        NativeLayout.Add(page, NativeLayout.Actions(_connect));
+        NativeLayout.Primary(_save);
+        NativeLayout.Add(page, NativeLayout.Actions(_save));
         Controls.Add(NativeLayout.Scroll(page));
-        _connect.Click += async delegate { await TestAndSave(); };
-        PrimaryButton = _connect;
+        _save.Click += async delegate { await TestAndSave(); };
+        PrimaryButton = _save;
         try
         {
             // The handlers that dereference inventory are attached only after detection returns.
@@ -141,7 +141,7 @@ internal sealed class CompanySetupPage : ConnectorPage
         catch (Exception)
         {
             _message.Text = "Sage detection failed. Restart the connector or open Troubleshooting in Settings.";
-            _connect.Enabled = false;
+            _save.Enabled = false;
         }
         AutoScaleDimensions = new SizeF(96, 96); AutoScaleMode = AutoScaleMode.Dpi; ResumeLayout(true);
 
@@ -171,11 +171,11 @@ internal sealed class CompanySetupPage : ConnectorPage
             credentials.Visible = uk; runtimeLabel.Visible = _runtime.Visible = uk;
             applicationIdLabel.Visible = _applicationId.Visible = !uk;
             // US never needs a runtime.
-            _connect.Enabled = !uk || _runtime.Items.Count > 0;
+            _save.Enabled = !uk || _runtime.Items.Count > 0;
             ResolveRuntime();
             // This runs after ResolveRuntime, which may clear the message, so the install hint is
             // what remains shown.
-            if (!_connect.Enabled) _message.Text = "Install Sage 50 UK and its matching Data Objects runtime, then reopen setup.";
+            if (!_save.Enabled) _message.Text = "Install Sage 50 UK and its matching Data Objects runtime, then reopen setup.";
         }
     }
     /// <summary>
@@ -207,13 +207,13 @@ internal sealed class CompanySetupPage : ConnectorPage
         if (IsBusy) return;
         // Trailing separators are trimmed so that Path.GetFileName sees the last folder.
         // "C:\Sage\Acme\ACCDATA\" gives "ACCDATA" rather than "".
-        var company = (_company.SelectedItem as string ?? _company.Text).Trim().TrimEnd('\\', '/');
+        var path = (_company.SelectedItem as string ?? _company.Text).Trim().TrimEnd('\\', '/');
         var uk = SelectedEdition == ConnectorEdition.UK;
         var runtime = _runtime.SelectedItem as SdoInstallation;
         // US needs only an existing folder, and a blank application ID passes. UK also needs a
         // chosen runtime, a folder named ACCDATA (case-insensitive) and a non-blank username.
-        if (!Directory.Exists(company) || uk && (runtime is null ||
-            !string.Equals(Path.GetFileName(company), "ACCDATA", StringComparison.OrdinalIgnoreCase) ||
+        if (!Directory.Exists(path) || uk && (runtime is null ||
+            !string.Equals(Path.GetFileName(path), "ACCDATA", StringComparison.OrdinalIgnoreCase) ||
             string.IsNullOrWhiteSpace(_username.Text)))
         {
             if (uk && runtime is null) ShowAdvanced(true);
@@ -225,14 +225,14 @@ internal sealed class CompanySetupPage : ConnectorPage
         }
         // US stores blank credentials and version 0, and UK stores a blank application ID. The
         // username is trimmed but the password is kept exactly as typed.
-        var saved = new SavedCompany(company,
+        var saved = new SavedCompany(path,
             uk ? _username.Text.Trim() : "",
             uk ? _password.Text : "", uk ? runtime!.MajorVersion : 0)
             { Edition = SelectedEdition, ApplicationId = uk ? "" : _applicationId.Text.Trim() };
         SetBusy(true);
-        foreach (Control control in new Control[] { _edition, _company, _runtime, _username, _password, _applicationId, _connect, _browse, _advanced })
+        foreach (Control control in new Control[] { _edition, _company, _runtime, _username, _password, _applicationId, _save, _browse, _advanced })
             control.Enabled = false;
-        _connect.Text = "Checking"; _progress.Visible = true;
+        _save.Text = "Checking"; _progress.Visible = true;
         _message.Text = "Checking Sage access";
         try
         {
@@ -266,9 +266,9 @@ internal sealed class CompanySetupPage : ConnectorPage
             if (!IsDisposed) SetBusy(false);
             if (!IsDisposed)
             {
-                foreach (Control control in new Control[] { _edition, _company, _runtime, _username, _password, _applicationId, _connect, _browse, _advanced })
+                foreach (Control control in new Control[] { _edition, _company, _runtime, _username, _password, _applicationId, _save, _browse, _advanced })
                     control.Enabled = true;
-                _connect.Text = "&Save"; _progress.Visible = false;
+                _save.Text = "&Save"; _progress.Visible = false;
             }
         }
     }

@@ -97,11 +97,11 @@ internal sealed class ConnectAppPage : ConnectorPage
                     await connected(new(Connection, Pairing));
                     return;
                 }
-                using var tokens = new NativeTokenProvider(login);
+                using var tokenProvider = new NativeTokenProvider(login);
                 using var http = DesktopEndpoints.CreateHttpClient();
-                var session = await tokens.GetAsync(Lifetime.Token);
+                var tokens = await tokenProvider.GetAsync(Lifetime.Token);
                 http.DefaultRequestHeaders.Authorization =
-                    new AuthenticationHeaderValue("Bearer", session.AccessToken);
+                    new AuthenticationHeaderValue("Bearer", tokens.AccessToken);
                 // Trimming avoids a double slash: a base of "B/" and installation "I" give
                 // "B/connector/v2/I/". The login's installation id wins over the one in settings.
                 var api = login.BaseUrl.TrimEnd('/') + "/connector/v2/"

@@ -316,8 +316,8 @@ internal sealed class DurableConnectorClient : IAsyncDisposable
     {
         var token = await _tokens.GetAsync(_stop.Token);
         using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(_options.Login.BaseUrl), Path("exchange")));
-        var ready = JsonSerializer.SerializeToElement(Hello(), DurableProtocol.Json);
-        var messages = new List<JsonElement> { ready };
+        var hello = JsonSerializer.SerializeToElement(Hello(), DurableProtocol.Json);
+        var messages = new List<JsonElement> { hello };
         // Starts with 1024 bytes reserved for hello and the envelope. Messages that would pass 1
         // MiB minus 512 wait for a later exchange.
         var size = 1024;
