@@ -179,7 +179,7 @@ internal sealed class ConnectAppPage : ConnectorPage
     }
     /// <summary>
     /// Maps each requested operation to a phrase and drops repeated phrases, keeping first-seen
-    /// order. SalesInvoicesRead, JournalRead and CompanyRead give "read records, read company
+    /// order. UkList, UkGet and CompanyGet give "read records, read company
     /// details". An operation not listed here throws rather than being shown as less access than it
     /// grants.
     /// </summary>
