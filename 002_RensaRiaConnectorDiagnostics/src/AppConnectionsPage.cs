@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 namespace RensaRia.Connector.Diagnostics;

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text;
 using RensaRia.Connector.Common;
 using RensaRia.Connector.UK;

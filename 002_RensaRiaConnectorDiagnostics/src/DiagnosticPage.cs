@@ -1,5 +1,3 @@
-using RensaRia.Connector.UK;
-
 namespace RensaRia.Connector.Diagnostics;
 
 /// <summary>

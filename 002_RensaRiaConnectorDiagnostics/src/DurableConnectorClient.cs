@@ -1,5 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Http.Json;
 using System.Net.WebSockets;
 using System.Net;
 using System.Text;

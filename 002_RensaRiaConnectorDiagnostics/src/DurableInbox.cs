@@ -1,4 +1,3 @@
-using System.Text.Json;
 using System.Text.Json.Nodes;
 using RensaRia.Connector.Common;
 using static RensaRia.Connector.Common.DurableProtocol;

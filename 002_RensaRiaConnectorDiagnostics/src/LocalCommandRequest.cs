@@ -1,5 +1,4 @@
 using RensaRia.Adapter.Abstractions.Generated;
-using RensaRia.Connector.Common;
 
 namespace RensaRia.Connector.Diagnostics;
 

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.IdentityModel.Tokens.Jwt;
 using System.Net.Http;
 using System.Net.Http.Json;
 using RensaRia.Connector.Common;

@@ -1,6 +1,4 @@
-using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Text.Unicode;
 using RensaRia.Connector.Common;
 namespace RensaRia.Connector.Diagnostics;
 internal sealed record NativePairingClaimDto(string Code, SavedCompany Company, SetupPreviewDto Preview);
