@@ -1,6 +1,6 @@
 // Stand-in for the US edition SDK's list records (customers, vendors, items, accounts, employees,
 // jobs, budgets, sales tax codes and agencies) and the objects inside them (contacts, addresses,
-// phone numbers, price levels, payment terms), with the members the bridge (001) reads and writes.
+// phone numbers, price levels, payment terms), with the members the bridge reads and writes.
 namespace Sage.Peachtree.API
 {
     /// <summary>A list record known by its ID, which must be set and unique within its type.</summary>
