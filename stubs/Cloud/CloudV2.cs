@@ -1,4 +1,4 @@
-// Stand-in for the cloud's v2 connector service that the desktop app (002) pairs with, connects
+// Stand-in for the cloud's v2 connector service that the desktop app pairs with, connects
 // apps through and takes commands from. It speaks 004's DurableProtocol (every frame it sends is a
 // 004 record written by DurableProtocol.Serialize) and relays: commands go out as the admin queued
 // them, and what the app sends back is kept for the admin to read. Tokens come from StubTokens

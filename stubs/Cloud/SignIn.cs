@@ -1,4 +1,4 @@
-// Stand-in for the sign-in provider (an OpenID Connect realm) that the desktop app (002) signs in
+// Stand-in for the sign-in provider (an OpenID Connect realm) that the desktop app signs in
 // with, served by the cloud stand-in under /realms/desktop-connect so that the issuer is
 // <base>/realms/desktop-connect when RENSARIA_CLOUD_URL=<base>. There is no login page: auth
 // redirects at once to the app's loopback redirect_uri with a code for the one configured user
