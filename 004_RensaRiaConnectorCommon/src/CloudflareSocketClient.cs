@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
+using RensaRia.Adapter.Abstractions.Generated;
 
 namespace RensaRia.Connector.Common;
 
@@ -32,7 +33,7 @@ public sealed class CloudflareSocketClient
     public async Task<ClientWebSocket> ConnectAsync(ConnectorOptions options, CancellationToken cancellationToken)
     {
         var socket = new ClientWebSocket();
-        socket.Options.AddSubProtocol("rensaria.v1+json");
+        socket.Options.AddSubProtocol(ConnectorProtocolConstants.WebSocketSubprotocol);
         socket.Options.SetRequestHeader("x-connector-token", options.ConnectorToken);
         socket.Options.SetRequestHeader("x-connector-type", options.ConnectorType);
         socket.Options.SetRequestHeader("x-connector-region", options.Region);
