@@ -18,9 +18,9 @@ namespace RensaRia.Connector.Common;
 
 /// <para>
 
-/// No <see cref="DurableResponseDto"/> is issued at the Accepted
+/// No <see cref="ResultMessageDto"/> is issued at the Accepted
 
-/// stage — the Response to the same <c>AttemptId</c> arrives later.
+/// stage — the Result to the same <c>AttemptId</c> arrives later.
 
 /// </para>
 
