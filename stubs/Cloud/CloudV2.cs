@@ -1,6 +1,6 @@
 // Stand-in for the cloud's v2 connector service that the desktop app pairs with, connects
-// apps through and takes commands from. It speaks 004's DurableProtocol (every frame it sends is a
-// 004 record written by DurableProtocol.Serialize) and relays: commands go out as the admin queued
+// apps through and takes commands from. It speaks DurableProtocol (every frame it sends is a
+// RensaRia.Connector.Common record written by DurableProtocol.Serialize) and relays: commands go out as the admin queued
 // them, and what the app sends back is kept for the admin to read. Tokens come from StubTokens
 // (SignIn.cs): a signed-in user's, or an installation's from a pairing claim. State is in memory.
 //   POST /connector/v2/pairing/inspect | claim | token          (no sign-in: code pairing)
