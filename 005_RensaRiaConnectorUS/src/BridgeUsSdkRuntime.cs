@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using RensaRia.Connector.Common;
 
 namespace RensaRia.Connector.US;

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Runtime.CompilerServices;
 using Microsoft.Extensions.Logging;
 using RensaRia.Adapter.Abstractions;
 using RensaRia.Connector.Common;
