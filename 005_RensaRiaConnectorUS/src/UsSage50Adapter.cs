@@ -43,7 +43,7 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
         _logger = logger;
     }
 
-    public string ConnectorType => "sage50-us";
+    public string ConnectorType => UsConnectorHostValidator.ExpectedConnectorType;
 
     public SageRegion Region => SageRegion.US;
 
@@ -670,8 +670,8 @@ internal sealed class UsSage50Adapter : ISageRegionAdapter
 
     private static string? ValidateCommandTarget(global::RensaRia.Adapter.Abstractions.Generated.CommandRequestEnvelope command)
     {
-        if (!string.Equals(command.Region, "us", StringComparison.OrdinalIgnoreCase)
-            || !string.Equals(command.ConnectorType, "sage50-us", StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(command.Region, UsConnectorHostValidator.ExpectedRegion, StringComparison.OrdinalIgnoreCase)
+            || !string.Equals(command.ConnectorType, UsConnectorHostValidator.ExpectedConnectorType, StringComparison.OrdinalIgnoreCase))
         {
             return $"Connector.US cannot handle commands for region '{command.Region}' and connector type '{command.ConnectorType}'.";
         }
