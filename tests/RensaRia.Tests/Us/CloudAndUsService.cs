@@ -36,7 +36,7 @@ public sealed class CloudAndUsService : IDisposable
     /// <summary>Starts RensaRia.Connector.US.exe from its own output folder, as the README does.</summary>
     public StringBuilder StartService(params string[] settings)
     {
-        var exe = Built("005_RensaRiaConnectorUS", "net48/RensaRia.Connector.US.exe");
+        var exe = Built("RensaRia.Connector.US", "net48/RensaRia.Connector.US.exe");
         return Start("mono", $"\"{exe}\" --Connector:BaseUrl={BaseUrl} " + string.Join(" ", settings), Path.GetDirectoryName(exe)!).Output;
     }
 
