@@ -73,7 +73,7 @@ public sealed class UkLocalDiagnostics
         var key = check == DiagnosticCheck.Customers ? "code" : "sku";
         var request = new CommandRequestEnvelope(
             "command.request",
-            "2026-04-17",
+            ConnectorProtocolConstants.SchemaVersion,
             "local-check",
             "local-check",
             "local",
